@@ -377,7 +377,7 @@ CSharpAlg
             {
                 return Geom3D_Error.GEOM3D_ERROR_POINTS_NOT_ENOUGH;
             }
-            return PointPicker.GetExtremePointFromPoints(ref points[0], points.Length, vector, maxMin, removeCount,
+            return GetExtremePointFromPoints(ref points[0], points.Length, vector, maxMin, removeCount,
                avgCount, ref pointO);
         }
 
@@ -1887,7 +1887,7 @@ CSharpAlg
                         return;
                     }
 
-                    Mat imgMat = new Mat(rows, cols, OpenCvSharp.MatType.CV_8UC3, imgPtrOut, 0);
+                    Mat imgMat = Mat.FromPixelData(rows, cols, OpenCvSharp.MatType.CV_8UC3, imgPtrOut);
                     // The image copy is flipped top to bottom in place, so it shares the row order
                     // of the flipped height map.
                     Cv2.Flip(imgMat, imgMat, OpenCvSharp.FlipMode.X);

@@ -1,0 +1,2 @@
+// GALVOZO.AlgProcess2: point-set filters called by PointCloudProc.
+#include "Geom3D.h"
