@@ -1102,10 +1102,10 @@ CSharpAlg
 
             if (isMask == true)
             {
-                // The mask corner is converted to coordinates relative to the cropped rectangle,
-                // so it can index pDataLimited.
-                int left_top_x_temp = maskLeftTopPosX - left_top_new_x;
-                int left_top_y_temp = maskLeftTopPosY - left_top_new_y;
+                // The mirrored mask corner is converted to coordinates relative to the cropped
+                // rectangle, so it can index pDataLimited; the loops cover the mask's own cells.
+                int left_top_x_temp = left_top_mask_new_x - left_top_new_x;
+                int left_top_y_temp = left_top_mask_new_y - left_top_new_y;
 
                 boundary_protect(rows, cols, ref left_top_x_temp, ref left_top_y_temp, ref maskRows, ref maskCols, out errorMsg);
                 if (errorMsg != string.Empty)
@@ -1114,8 +1114,8 @@ CSharpAlg
                 }
 
                 if (left_top_x_temp < cols && left_top_y_temp < rows && maskRows > 0 && maskCols > 0)
-                    for (int i = left_top_y_temp; i < maskRows; i++)
-                        for (int j = left_top_x_temp; j < maskCols; j++)
+                    for (int i = left_top_y_temp; i < Math.Min(left_top_y_temp + maskRows, rows); i++)
+                        for (int j = left_top_x_temp; j < Math.Min(left_top_x_temp + maskCols, cols); j++)
                         {
                             // Masked cells are set to 9999, the value every stage here treats as
                             // no data.

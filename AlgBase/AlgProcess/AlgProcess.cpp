@@ -1,6 +1,8 @@
 // GALVOZO.AlgProcess: grid (height map) and point measurements called by PointCloudProc.
 // A grid is Row x Col double cells, row-major; a cell with no data holds 9999 (or NaN).
 #include "Geom3D.h"
+#include <algorithm>
+#include <vector>
 
 // Least-squares fit of z = a*x + b*y + c over the points forEach hands on; centre = their mean.
 // False with fewer than 3 points or when they do not span a plane.
@@ -95,4 +97,248 @@ ALG_API int CropDepthDataByRectangle(const double* pData, GALVOZOGridMapParam pa
         }
     }
     return copied;
+}
+
+// min, max and sum of the valid cells; NO_3D_POINTSET when there are none.
+ALG_API Geom3D_Error GetHeightSum(const double* pData, GALVOZOGridMapParam param, double* minHeight, double* maxHeight, double* sum)
+{
+    if (pData == nullptr || minHeight == nullptr || maxHeight == nullptr || sum == nullptr)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    int count = 0;
+    double low = 0, high = 0, total = 0;
+    for (int k = 0; k < param.Row * param.Col; k++)
+    {
+        double v = pData[k];
+        if (!IsValid(v))
+        {
+            continue;
+        }
+        low = count == 0 ? v : std::min(low, v);
+        high = count == 0 ? v : std::max(high, v);
+        total += v;
+        count++;
+    }
+    if (count == 0)
+    {
+        return GEOM3D_ERROR_NO_3D_POINTSET;
+    }
+    *minHeight = low;
+    *maxHeight = high;
+    *sum = total;
+    return GEOM3D_SOLVE_OK;
+}
+
+ALG_API Geom3D_Error GetMinMax(const double* pData, GALVOZOGridMapParam param, double* minHeight, double* maxHeight)
+{
+    double sum;
+    return GetHeightSum(pData, param, minHeight, maxHeight, &sum);
+}
+
+// out keeps the valid cells with minDist <= v <= maxDist, 9999 elsewhere; total = valid cells,
+// limited = cells kept.
+ALG_API Geom3D_Error GetPointsLimitWithPlaneCorrection(const double* pData, GALVOZOGridMapParam param, double minDist, double maxDist,
+                                                       double* pDataLimited, int* totalValidCount, int* limitedLength)
+{
+    if (pData == nullptr || pDataLimited == nullptr || totalValidCount == nullptr || limitedLength == nullptr)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    *totalValidCount = 0;
+    *limitedLength = 0;
+    for (int k = 0; k < param.Row * param.Col; k++)
+    {
+        double v = pData[k];
+        bool valid = IsValid(v);
+        bool kept = valid && v >= minDist && v <= maxDist;
+        pDataLimited[k] = kept ? v : INVALID_VALUE;
+        *totalValidCount += valid;
+        *limitedLength += kept;
+    }
+    return GEOM3D_SOLVE_OK;
+}
+
+// Height step of cell k along one axis, from its valid neighbours before (k - stride) and after
+// (k + stride): the central difference, or the one-sided step when only one neighbour is valid.
+static double Slope(const std::vector<double>& data, int k, bool hasBefore, bool hasAfter, int stride)
+{
+    bool before = hasBefore && IsValid(data[k - stride]);
+    bool after = hasAfter && IsValid(data[k + stride]);
+    if (before && after)
+    {
+        return (data[k + stride] - data[k - stride]) / 2;
+    }
+    if (after)
+    {
+        return data[k + stride] - data[k];
+    }
+    if (before)
+    {
+        return data[k] - data[k - stride];
+    }
+    return 0;
+}
+
+// Cells whose normal leans more than angle degrees from vertical become 9999; cells are one unit
+// apart. dataIn and dataOut may be the same buffer. Returns the cells kept.
+ALG_API int NormalFilterDouble(const double* dataIn, int rows, int cols, double angle, double* dataOut)
+{
+    if (dataIn == nullptr || dataOut == nullptr || rows < 1 || cols < 1)
+    {
+        return -1;
+    }
+    std::vector<double> data(dataIn, dataIn + rows * cols);
+    double maxSlope = std::tan(angle * M_PI / 180);
+    int kept = 0;
+    for (int i = 0; i < rows; i++)
+    {
+        for (int j = 0; j < cols; j++)
+        {
+            int k = i * cols + j;
+            if (!IsValid(data[k]))
+            {
+                dataOut[k] = INVALID_VALUE;
+                continue;
+            }
+            double gx = Slope(data, k, j > 0, j < cols - 1, 1);
+            double gy = Slope(data, k, i > 0, i < rows - 1, cols);
+            bool steep = std::sqrt(gx * gx + gy * gy) > maxSlope;
+            dataOut[k] = steep ? INVALID_VALUE : data[k];
+            kept += !steep;
+        }
+    }
+    return kept;
+}
+
+// In place: cells further than 3 standard deviations from the mean of the valid cells become
+// 9999. Returns the cells removed.
+ALG_API int StaticSticFilterDouble(double* pData, int rows, int cols)
+{
+    if (pData == nullptr || rows < 1 || cols < 1)
+    {
+        return -1;
+    }
+    double n = 0, sum = 0, sum2 = 0;
+    for (int k = 0; k < rows * cols; k++)
+    {
+        if (IsValid(pData[k]))
+        {
+            n++;
+            sum += pData[k];
+            sum2 += pData[k] * pData[k];
+        }
+    }
+    if (n == 0)
+    {
+        return 0;
+    }
+    double mean = sum / n;
+    double sigma = std::sqrt(std::max(0.0, sum2 / n - mean * mean));
+    int removed = 0;
+    for (int k = 0; k < rows * cols; k++)
+    {
+        if (IsValid(pData[k]) && std::fabs(pData[k] - mean) > 3 * sigma)
+        {
+            pData[k] = INVALID_VALUE;
+            removed++;
+        }
+    }
+    return removed;
+}
+
+// Fits v = a*j + b*i + c through the valid cells and replaces each by its residual;
+// minDepth/maxDepth = smallest/largest residual, maxDepthDiff = their difference.
+ALG_API Geom3D_Error GetCropPointsWithPlaneCorrection(double* pData, GALVOZOGridMapParam param, double* minDepth, double* maxDepth, double* maxDepthDiff)
+{
+    if (pData == nullptr || minDepth == nullptr || maxDepth == nullptr || maxDepthDiff == nullptr)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    auto forEach = [&](auto f)
+    {
+        for (int i = 0; i < param.Row; i++)
+            for (int j = 0; j < param.Col; j++)
+                if (IsValid(pData[i * param.Col + j])) f(j, i, pData[i * param.Col + j]);
+    };
+    double a, b, c;
+    QTINGPOINT centre;
+    if (!FitZPlane(forEach, a, b, c, centre))
+    {
+        return GEOM3D_ERROR_POINTS_NOT_ENOUGH;
+    }
+    double low = INFINITY, high = -INFINITY;
+    for (int i = 0; i < param.Row; i++)
+    {
+        for (int j = 0; j < param.Col; j++)
+        {
+            double& v = pData[i * param.Col + j];
+            if (IsValid(v))
+            {
+                v -= a * j + b * i + c;
+                low = std::min(low, v);
+                high = std::max(high, v);
+            }
+        }
+    }
+    *minDepth = low;
+    *maxDepth = high;
+    *maxDepthDiff = high - low;
+    return GEOM3D_SOLVE_OK;
+}
+
+// Over the valid cells below heightThreshold: min and max are the values at the prLow and prHigh
+// percentiles (nearest rank), aver the mean of the values between them, minPoint/maxPoint the
+// physical points of the first cells holding min and max.
+ALG_API Geom3D_Error GetMinMaxWithPoint(const double* pData, GALVOZOGridMapParam param, double* minHeight, double* maxHeight, double* averHeight,
+                                        double prLow, double prHigh, QTINGPOINT* minPoint, QTINGPOINT* maxPoint, double heightThreshold)
+{
+    if (pData == nullptr || minHeight == nullptr || maxHeight == nullptr || averHeight == nullptr || minPoint == nullptr || maxPoint == nullptr
+        || prLow < 0 || prHigh > 100 || prLow > prHigh)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    std::vector<double> values;
+    for (int k = 0; k < param.Row * param.Col; k++)
+    {
+        if (IsValid(pData[k]) && pData[k] < heightThreshold)
+        {
+            values.push_back(pData[k]);
+        }
+    }
+    if (values.empty())
+    {
+        return GEOM3D_ERROR_NO_3D_POINTSET;
+    }
+    std::sort(values.begin(), values.end());
+    int n = (int)values.size();
+    auto rank = [n](double pr) { return std::max(1, (int)std::ceil(pr / 100 * n)) - 1; };
+    int low = rank(prLow), high = rank(prHigh);
+    double sum = 0;
+    for (int k = low; k <= high; k++)
+    {
+        sum += values[k];
+    }
+    *minHeight = values[low];
+    *maxHeight = values[high];
+    *averHeight = sum / (high - low + 1);
+    bool minFound = false, maxFound = false;
+    for (int i = 0; i < param.Row; i++)
+    {
+        for (int j = 0; j < param.Col; j++)
+        {
+            double v = pData[i * param.Col + j];
+            if (!minFound && v == *minHeight)
+            {
+                *minPoint = CellToPoint(param, i, j, v);
+                minFound = true;
+            }
+            if (!maxFound && v == *maxHeight)
+            {
+                *maxPoint = CellToPoint(param, i, j, v);
+                maxFound = true;
+            }
+        }
+    }
+    return GEOM3D_SOLVE_OK;
 }
