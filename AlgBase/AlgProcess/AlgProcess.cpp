@@ -342,3 +342,98 @@ ALG_API Geom3D_Error GetMinMaxWithPoint(const double* pData, GALVOZOGridMapParam
     }
     return GEOM3D_SOLVE_OK;
 }
+
+// In place: each point's z becomes its signed distance to the plane.
+ALG_API Geom3D_Error GetCorrectPointsWithPlane3(QTINGPOINT* pointsIn, int length, GALVOZOPlane plane)
+{
+    if (pointsIn == nullptr || length < 1)
+    {
+        return GEOM3D_ERROR_POINTS_NOT_ENOUGH;
+    }
+    for (int k = 0; k < length; k++)
+    {
+        pointsIn[k].z = PlaneDistance(pointsIn[k], plane);
+    }
+    return GEOM3D_SOLVE_OK;
+}
+
+static bool IsZero(GALVOZOVector v)
+{
+    return v.i == 0 && v.j == 0 && v.k == 0;
+}
+
+// Orders the points by their projection on vector (largest first for Max, smallest first for
+// Min), skips removeCount and gives the mean of the next avgCount.
+ALG_API Geom3D_Error GetExtremePointFromPoints(const QTINGPOINT* pointsIn, int length, GALVOZOVector vector, MaxMin maxMin,
+                                               int removeCount, int avgCount, QTINGPOINT* pointO)
+{
+    if (pointsIn == nullptr || pointO == nullptr || removeCount < 0)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    if (IsZero(vector))
+    {
+        return GEOM3D_ERROR_VECTOR_ZERO;
+    }
+    if (avgCount < 1 || removeCount + avgCount > length)
+    {
+        return GEOM3D_ERROR_POINTS_NOT_ENOUGH;
+    }
+    double sign = maxMin == MAXMIN_MAX ? -1 : 1;
+    std::vector<QTINGPOINT> points(pointsIn, pointsIn + length);
+    std::stable_sort(points.begin(), points.end(),
+                     [&](QTINGPOINT a, QTINGPOINT b) { return sign * Dot(a, vector) < sign * Dot(b, vector); });
+    QTINGPOINT sum = { 0, 0, 0 };
+    for (int k = removeCount; k < removeCount + avgCount; k++)
+    {
+        sum = { sum.x + points[k].x, sum.y + points[k].y, sum.z + points[k].z };
+    }
+    *pointO = { sum.x / avgCount, sum.y / avgCount, sum.z / avgCount };
+    return GEOM3D_SOLVE_OK;
+}
+
+// Slices of width sliceWidth along vectSlice, from startP's projection to endP's; from each slice
+// that holds points, the point with the largest (Max) or smallest (Min) projection on vectExtreme,
+// in slice order.
+ALG_API Geom3D_Error PointCloudExtremePoints(const QTINGPOINT* pointsIn, int lengthI, QTINGPOINT startP, QTINGPOINT endP,
+                                             GALVOZOVector vectSlice, GALVOZOVector vectExtreme, MaxMin maxMin, double sliceWidth,
+                                             QTINGPOINT* pointsO, int* lengthO)
+{
+    if (pointsIn == nullptr || pointsO == nullptr || lengthO == nullptr || sliceWidth <= 0)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    if (IsZero(vectSlice) || IsZero(vectExtreme))
+    {
+        return GEOM3D_ERROR_VECTOR_ZERO;
+    }
+    double length = std::sqrt(vectSlice.i * vectSlice.i + vectSlice.j * vectSlice.j + vectSlice.k * vectSlice.k);
+    double start = Dot(startP, vectSlice) / length;
+    double total = Dot(endP, vectSlice) / length - start;
+    double direction = total < 0 ? -1 : 1;
+    int sliceCount = std::max(1, (int)std::ceil(direction * total / sliceWidth));
+    std::vector<int> best(sliceCount, -1);
+    double sign = maxMin == MAXMIN_MAX ? 1 : -1;
+    for (int k = 0; k < lengthI; k++)
+    {
+        double t = direction * (Dot(pointsIn[k], vectSlice) / length - start);
+        if (t < 0 || t > direction * total)
+        {
+            continue;
+        }
+        int slice = std::min(sliceCount - 1, (int)(t / sliceWidth));
+        if (best[slice] < 0 || sign * Dot(pointsIn[k], vectExtreme) > sign * Dot(pointsIn[best[slice]], vectExtreme))
+        {
+            best[slice] = k;
+        }
+    }
+    *lengthO = 0;
+    for (int slice = 0; slice < sliceCount; slice++)
+    {
+        if (best[slice] >= 0)
+        {
+            pointsO[(*lengthO)++] = pointsIn[best[slice]];
+        }
+    }
+    return GEOM3D_SOLVE_OK;
+}
