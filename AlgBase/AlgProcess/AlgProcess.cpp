@@ -287,6 +287,12 @@ ALG_API Geom3D_Error GetCropPointsWithPlaneCorrection(double* pData, GALVOZOGrid
     return GEOM3D_SOLVE_OK;
 }
 
+// Index of the pr percentile (percent, nearest rank) in n sorted values.
+static int PercentileIndex(double pr, int n)
+{
+    return std::min(n, std::max(1, (int)std::ceil(pr / 100 * n))) - 1;
+}
+
 // Over the valid cells below heightThreshold: min and max are the values at the prLow and prHigh
 // percentiles (nearest rank), aver the mean of the values between them, minPoint/maxPoint the
 // physical points of the first cells holding min and max.
@@ -312,8 +318,7 @@ ALG_API Geom3D_Error GetMinMaxWithPoint(const double* pData, GALVOZOGridMapParam
     }
     std::sort(values.begin(), values.end());
     int n = (int)values.size();
-    auto rank = [n](double pr) { return std::max(1, (int)std::ceil(pr / 100 * n)) - 1; };
-    int low = rank(prLow), high = rank(prHigh);
+    int low = PercentileIndex(prLow, n), high = PercentileIndex(prHigh, n);
     double sum = 0;
     for (int k = low; k <= high; k++)
     {
@@ -436,4 +441,227 @@ ALG_API Geom3D_Error PointCloudExtremePoints(const QTINGPOINT* pointsIn, int len
         }
     }
     return GEOM3D_SOLVE_OK;
+}
+
+// In place: cells above heightThreshold become 9999. Returns the cells kept.
+ALG_API int filter_by_height(double* pData, int rows, int cols, double heightThreshold)
+{
+    if (pData == nullptr || rows < 1 || cols < 1)
+    {
+        return -1;
+    }
+    int kept = 0;
+    for (int k = 0; k < rows * cols; k++)
+    {
+        if (IsValid(pData[k]) && pData[k] > heightThreshold)
+        {
+            pData[k] = INVALID_VALUE;
+        }
+        kept += IsValid(pData[k]);
+    }
+    return kept;
+}
+
+// dataOut keeps the valid cells whose physical point lies within distThreshold of the plane,
+// 9999 elsewhere. Returns validCount, the cells kept.
+ALG_API int filter_points_by_plane_gpu(const double* dataIn, GALVOZOGridMapParam param, GALVOZOPlane plane, double distThreshold,
+                                       double* dataOut, int* validCount)
+{
+    if (dataIn == nullptr || dataOut == nullptr || validCount == nullptr)
+    {
+        return -1;
+    }
+    *validCount = 0;
+    for (int i = 0; i < param.Row; i++)
+    {
+        for (int j = 0; j < param.Col; j++)
+        {
+            double v = dataIn[i * param.Col + j];
+            bool kept = IsValid(v) && std::fabs(PlaneDistance(CellToPoint(param, i, j, v), plane)) <= distThreshold;
+            dataOut[i * param.Col + j] = kept ? v : INVALID_VALUE;
+            *validCount += kept;
+        }
+    }
+    return *validCount;
+}
+
+// Levels the grid in place: each valid cell's physical z becomes its signed distance to the plane,
+// written back as a cell value through the z row of Mat.
+ALG_API Geom3D_Error GetCorrectPointsWithPlane2(double* pData, GALVOZOGridMapParam param, GALVOZOPlane plane)
+{
+    const double* m = param.Mat;
+    if (pData == nullptr || m[10] == 0)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    for (int i = 0; i < param.Row; i++)
+    {
+        for (int j = 0; j < param.Col; j++)
+        {
+            double& v = pData[i * param.Col + j];
+            if (IsValid(v))
+            {
+                double z = PlaneDistance(CellToPoint(param, i, j, v), plane);
+                v = (z - j * m[8] - i * m[9] - m[11]) / m[10];
+            }
+        }
+    }
+    return GEOM3D_SOLVE_OK;
+}
+
+// The board: valid cells within halfRange of (median of the valid cells + zval); their physical
+// points go to pointOut. With isShowBoard each board cell (i, j) paints pixel (i, j) of the RGB
+// image (row stride parentCols) green.
+ALG_API Geom3D_Error GetBoardPoints(const double* pData, GALVOZOGridMapParam param, int parentCols, int isShowBoard, unsigned char* imgPtr,
+                                    double zval, double halfRange, QTINGPOINT* pointOut, int* countOut)
+{
+    if (pData == nullptr || pointOut == nullptr || countOut == nullptr || (isShowBoard && imgPtr == nullptr))
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    std::vector<double> values;
+    for (int k = 0; k < param.Row * param.Col; k++)
+    {
+        if (IsValid(pData[k]))
+        {
+            values.push_back(pData[k]);
+        }
+    }
+    if (values.empty())
+    {
+        return GEOM3D_ERROR_NO_3D_POINTSET;
+    }
+    std::nth_element(values.begin(), values.begin() + values.size() / 2, values.end());
+    double centre = values[values.size() / 2] + zval;
+    *countOut = 0;
+    for (int i = 0; i < param.Row; i++)
+    {
+        for (int j = 0; j < param.Col; j++)
+        {
+            double v = pData[i * param.Col + j];
+            if (!IsValid(v) || std::fabs(v - centre) > halfRange)
+            {
+                continue;
+            }
+            pointOut[(*countOut)++] = CellToPoint(param, i, j, v);
+            if (isShowBoard)
+            {
+                unsigned char* pixel = imgPtr + 3 * ((long)i * parentCols + j);
+                pixel[0] = 0;
+                pixel[1] = 255;
+                pixel[2] = 0;
+            }
+        }
+    }
+    return GEOM3D_SOLVE_OK;
+}
+
+// Even-odd test of point (x, y) against the polygon of count vertices.
+static bool InsidePolygon(const QTINGPOINT* vertices, int count, double x, double y)
+{
+    bool inside = false;
+    for (int a = 0, b = count - 1; a < count; b = a++)
+    {
+        if ((vertices[a].y > y) != (vertices[b].y > y)
+            && x < (vertices[b].x - vertices[a].x) * (y - vertices[a].y) / (vertices[b].y - vertices[a].y) + vertices[a].x)
+        {
+            inside = !inside;
+        }
+    }
+    return inside;
+}
+
+// Builds the grid GetCorrectPlane works on from a float height map (row stride parentCols): cell
+// (r, c) samples source row (pcRows-1-r)*s, column c*s (s = 1 at full size, else 2), stored flipped.
+// contructMode 1 averages the valid samples of the s x s block; its rows stop at the last sampled
+// row, since the source row count is not passed. A source value that is NaN, 9999 or >= zLimit has
+// no data, else the cell is value * zFactor. Edge cells (a step above threshold to a valid
+// 4-neighbour) and cells outside the prLow..prHigh percentiles then lose their data. boardDataOut
+// is rawData inside the polygon of the vertices (source pixels), 9999 outside. angle is unused.
+ALG_API int GetPointsFromHeightMap(const float* heightMap, const QTINGPOINT* vertexPointList, int vertexCount, double angle, double threshold,
+                                   double prLow, double prHigh, int pcRows, int pcCols, int parentCols, int contructMode, double zLimit,
+                                   double* rawData, double zFactor, int* validCount, double* boardDataOut)
+{
+    if (heightMap == nullptr || vertexPointList == nullptr || rawData == nullptr || validCount == nullptr || boardDataOut == nullptr
+        || vertexCount < 3 || pcRows < 1 || pcCols < 1 || parentCols < pcCols)
+    {
+        return -1;
+    }
+    int s = pcCols == parentCols ? 1 : 2;
+    int n = pcRows * pcCols;
+    std::vector<double> cells(n);
+    for (int r = 0; r < pcRows; r++)
+    {
+        for (int c = 0; c < pcCols; c++)
+        {
+            int sourceRow = (pcRows - 1 - r) * s;
+            int blockRows = contructMode == 1 && r > 0 ? s : 1;
+            int blockCols = contructMode == 1 ? std::min(s, parentCols - c * s) : 1;
+            double sum = 0;
+            int count = 0;
+            for (int dr = 0; dr < blockRows; dr++)
+            {
+                for (int dc = 0; dc < blockCols; dc++)
+                {
+                    double v = heightMap[(long)(sourceRow + dr) * parentCols + c * s + dc];
+                    if (IsValid(v) && v < zLimit)
+                    {
+                        sum += v;
+                        count++;
+                    }
+                }
+            }
+            cells[r * pcCols + c] = count > 0 ? sum / count * zFactor : INVALID_VALUE;
+        }
+    }
+    for (int r = 0; r < pcRows; r++)
+    {
+        for (int c = 0; c < pcCols; c++)
+        {
+            double v = cells[r * pcCols + c];
+            bool edge = false;
+            int neighbours[4][2] = { { r - 1, c }, { r + 1, c }, { r, c - 1 }, { r, c + 1 } };
+            for (auto& nb : neighbours)
+            {
+                if (nb[0] >= 0 && nb[0] < pcRows && nb[1] >= 0 && nb[1] < pcCols)
+                {
+                    double w = cells[nb[0] * pcCols + nb[1]];
+                    edge = edge || (IsValid(v) && IsValid(w) && std::fabs(v - w) > threshold);
+                }
+            }
+            rawData[r * pcCols + c] = edge ? INVALID_VALUE : v;
+        }
+    }
+    std::vector<double> values;
+    for (int k = 0; k < n; k++)
+    {
+        if (IsValid(rawData[k]))
+        {
+            values.push_back(rawData[k]);
+        }
+    }
+    std::sort(values.begin(), values.end());
+    *validCount = 0;
+    for (int k = 0; k < n; k++)
+    {
+        if (IsValid(rawData[k]) && (rawData[k] < values[PercentileIndex(prLow, (int)values.size())]
+                                    || rawData[k] > values[PercentileIndex(prHigh, (int)values.size())]))
+        {
+            rawData[k] = INVALID_VALUE;
+        }
+        *validCount += IsValid(rawData[k]);
+    }
+    std::vector<QTINGPOINT> polygon(vertexCount);
+    for (int k = 0; k < vertexCount; k++)
+    {
+        polygon[k] = { vertexPointList[k].x / s, pcRows - 1 - vertexPointList[k].y / s, 0 };
+    }
+    for (int r = 0; r < pcRows; r++)
+    {
+        for (int c = 0; c < pcCols; c++)
+        {
+            boardDataOut[r * pcCols + c] = InsidePolygon(polygon.data(), vertexCount, c, r) ? rawData[r * pcCols + c] : INVALID_VALUE;
+        }
+    }
+    return *validCount;
 }
