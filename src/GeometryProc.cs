@@ -1,8 +1,7 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
 using GALVOZO.CSharp.DataStruct;
+using GALVOZO.CSharpAlg;
 
 namespace GALVOZO.InterfaceStruct
 {
@@ -62,30 +61,13 @@ namespace GALVOZO.InterfaceStruct
         public static Geom3D_Error GetMaxHist(double[] values, int window, double interval, out double peak)
         {
             peak = 0;
-            if (values == null || values.Length < 1 || interval <= 0)
+            if (values == null || values.Length < 1)
             {
                 return Geom3D_Error.GEOM3D_ERROR_POINTS_NOT_ENOUGH;
             }
-            var counts = new Dictionary<long, int>();
-            foreach (double value in values)
-            {
-                long bin = (long)Math.Floor(value / interval);
-                counts.TryGetValue(bin, out int count);
-                counts[bin] = count + 1;
-            }
-            long peakBin = counts.OrderByDescending(c => c.Value).ThenBy(c => c.Key).First().Key;
-            double sum = 0;
-            int number = 0;
-            foreach (double value in values)
-            {
-                if (Math.Abs((long)Math.Floor(value / interval) - peakBin) <= window)
-                {
-                    sum += value;
-                    number++;
-                }
-            }
-            peak = sum / number;
-            return Geom3D_Error.GEOM3D_SOLVE_OK;
+            // The values as one grid row, every one of them above the base.
+            GALVOZOGridMapParam param = new GALVOZOGridMapParam { Row = 1, Col = values.Length, Mat = QTINGCOORD.GetMCS().matrix };
+            return PointCloudProc.GetStatisticPoint(ref values[0], param, double.NegativeInfinity, window, interval, ref peak);
         }
     }
 }

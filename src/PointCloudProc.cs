@@ -1361,10 +1361,10 @@ CSharpAlg
                 uint top_y = Math.Max(left_top_y1, left_top_y2);
                 uint bottom_y = Math.Min(right_bottom_y1, right_bottom_y2);
 
-                // The +1 makes the shared span inclusive. The right and bottom edges are left +
-                // size, so the span already reaches one past the last cell.
-                reg_width = (uint)(right_x - left_x + 1);
-                reg_height = (uint)(bottom_y - top_y + 1);
+                // The right and bottom edges are left + size, one past the last cell, so the
+                // shared span is their difference.
+                reg_width = (uint)(right_x - left_x);
+                reg_height = (uint)(bottom_y - top_y);
 
                 // The overlap's top-left corner is returned relative to each map's own origin.
                 // These offsets index into the two height buffers separately.
@@ -1419,15 +1419,15 @@ CSharpAlg
                 //计算高度差异
                 for (uint i = 0; i < reg_height; i++)
                 {
-                    uint height_reg_row1 = (uint)p1_reg_left_top.X;
-                    uint height_reg_row2 = (uint)p2_reg_left_top.X;
+                    uint height_reg_row1 = (uint)p1_reg_left_top.Y + i;
+                    uint height_reg_row2 = (uint)p2_reg_left_top.Y + i;
 
-                    uint height_reg_col1 = (uint)p1_reg_left_top.Y;
-                    uint height_reg_col2 = (uint)p2_reg_left_top.Y;
+                    uint height_reg_col1 = (uint)p1_reg_left_top.X;
+                    uint height_reg_col2 = (uint)p2_reg_left_top.X;
                     for (uint j = 0; j < reg_width; j++)
                     {
-                        uint offset1 = height_reg_row1 * reg_width + height_reg_col1 + j;
-                        uint offset2 = height_reg_row2 * reg_width + height_reg_col2 + j;
+                        uint offset1 = height_reg_row1 * width1 + height_reg_col1 + j;
+                        uint offset2 = height_reg_row2 * width2 + height_reg_col2 + j;
 
                         // Cells holding 0 or 9999 mean no height in either map, so they are
                         // skipped and never enter the difference list. Only pairs where both maps

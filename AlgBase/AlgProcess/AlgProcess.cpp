@@ -2,6 +2,7 @@
 // A grid is Row x Col double cells, row-major; a cell with no data holds 9999 (or NaN).
 #include "Geom3D.h"
 #include <algorithm>
+#include <map>
 #include <vector>
 
 // Least-squares fit of z = a*x + b*y + c over the points forEach hands on; centre = their mean.
@@ -664,4 +665,187 @@ ALG_API int GetPointsFromHeightMap(const float* heightMap, const QTINGPOINT* ver
         }
     }
     return *validCount;
+}
+
+// Pastes every src cell that holds a height (not 0, 9999 or NaN) into dest at
+// (startRow + r, startCol + c), plus diff, inside dest only.
+ALG_API int MergeROI(const float* imgSrc, unsigned int startRow, unsigned int startCol, unsigned int srcRows, unsigned int srcCols, float diff,
+                     float* imgDest, unsigned int destRows, unsigned int destCols)
+{
+    if (imgSrc == nullptr || imgDest == nullptr)
+    {
+        return -1;
+    }
+    for (unsigned int r = 0; r < srcRows && startRow + r < destRows; r++)
+    {
+        for (unsigned int c = 0; c < srcCols && startCol + c < destCols; c++)
+        {
+            float v = imgSrc[(long)r * srcCols + c];
+            if (v != 0 && IsValid(v))
+            {
+                imgDest[(long)(startRow + r) * destCols + startCol + c] = v + diff;
+            }
+        }
+    }
+    return 0;
+}
+
+// Over the valid cells above baseHeight, histogram bins of width step; heightOut = mean of the
+// values within window bins of the fullest bin.
+ALG_API Geom3D_Error GetStatisticPoint(const double* pData, GALVOZOGridMapParam param, double baseHeight, int window, double step, double* heightOut)
+{
+    if (pData == nullptr || heightOut == nullptr || step <= 0)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    std::vector<double> values;
+    for (int k = 0; k < param.Row * param.Col; k++)
+    {
+        if (IsValid(pData[k]) && pData[k] > baseHeight)
+        {
+            values.push_back(pData[k]);
+        }
+    }
+    if (values.empty())
+    {
+        return GEOM3D_ERROR_NO_3D_POINTSET;
+    }
+    auto bin = [step](double v) { return (long)std::floor(v / step); };
+    std::map<long, int> counts;
+    for (double v : values)
+    {
+        counts[bin(v)]++;
+    }
+    long peakBin = std::max_element(counts.begin(), counts.end(), [](auto& a, auto& b) { return a.second < b.second; })->first;
+    double sum = 0;
+    int count = 0;
+    for (double v : values)
+    {
+        if (std::labs(bin(v) - peakBin) <= window)
+        {
+            sum += v;
+            count++;
+        }
+    }
+    *heightOut = sum / count;
+    return GEOM3D_SOLVE_OK;
+}
+
+// mask (imgRows x imgCols bytes) = 255 where the grid's cell is valid and above threshold. The grid
+// covers the image from (offsetX, offsetY), one cell per pixel (2 x 2 pixels when down-sampled),
+// rows flipped. A morphological opening with a kernelSize square then removes specks. With
+// isSaveImg the region's border pixels are painted red in img (RGB).
+ALG_API Geom3D_Error ExtractCellRegion(const double* pData, unsigned char* img, int imgRows, int imgCols, int offsetX, int offsetY,
+                                       int isDownSample, double threshold, int kernelSize, GALVOZOGridMapParam param, int isSaveImg,
+                                       unsigned char* mask)
+{
+    if (pData == nullptr || mask == nullptr || imgRows < 1 || imgCols < 1 || kernelSize < 1 || (isSaveImg && img == nullptr))
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    int f = isDownSample ? 2 : 1;
+    std::vector<unsigned char> region(imgRows * imgCols, 0);
+    for (int y = 0; y < imgRows; y++)
+    {
+        for (int x = 0; x < imgCols; x++)
+        {
+            if (y < offsetY || x < offsetX)
+            {
+                continue;
+            }
+            int r = param.Row - 1 - (y - offsetY) / f, c = (x - offsetX) / f;
+            if (r >= 0 && c < param.Col && IsValid(pData[r * param.Col + c]) && pData[r * param.Col + c] > threshold)
+            {
+                region[y * imgCols + x] = 255;
+            }
+        }
+    }
+    // Erosion over the window [-a, kernelSize-1-a] (pixels outside the image do not erode), then
+    // dilation over its mirror, so that a region at least kernelSize wide keeps its shape.
+    int a = kernelSize / 2;
+    auto morph = [&](const std::vector<unsigned char>& in, int from, int to, bool erode)
+    {
+        std::vector<unsigned char> out(in.size());
+        for (int y = 0; y < imgRows; y++)
+        {
+            for (int x = 0; x < imgCols; x++)
+            {
+                bool hit = erode;
+                for (int dy = from; dy <= to; dy++)
+                {
+                    for (int dx = from; dx <= to; dx++)
+                    {
+                        int yy = y + dy, xx = x + dx;
+                        if (yy >= 0 && yy < imgRows && xx >= 0 && xx < imgCols)
+                        {
+                            hit = erode ? hit && in[yy * imgCols + xx] : hit || in[yy * imgCols + xx];
+                        }
+                    }
+                }
+                out[y * imgCols + x] = hit ? 255 : 0;
+            }
+        }
+        return out;
+    };
+    region = morph(morph(region, -a, kernelSize - 1 - a, true), a + 1 - kernelSize, a, false);
+    for (int y = 0; y < imgRows; y++)
+    {
+        for (int x = 0; x < imgCols; x++)
+        {
+            mask[y * imgCols + x] = region[y * imgCols + x];
+            bool border = region[y * imgCols + x] && (y == 0 || x == 0 || y == imgRows - 1 || x == imgCols - 1 || !region[(y - 1) * imgCols + x]
+                                                       || !region[(y + 1) * imgCols + x] || !region[y * imgCols + x - 1] || !region[y * imgCols + x + 1]);
+            if (isSaveImg && border)
+            {
+                unsigned char* pixel = img + 3 * ((long)y * imgCols + x);
+                pixel[0] = 255;
+                pixel[1] = 0;
+                pixel[2] = 0;
+            }
+        }
+    }
+    return GEOM3D_SOLVE_OK;
+}
+
+// ROI k is centred on grid cell (column refPointList[k].x, row refPointList[k].y), spans
+// +-roiWidthList[k] columns and +-roiHeightList[k] rows, clipped to the grid; its cells go row by
+// row into roiDataOut from offset roiPieceLength[0] + ... + roiPieceLength[k-1]. Its clipped size,
+// top-left cell and cell count (0 outside the grid) are written out, and pointsOut[k] is the
+// physical point of its centre cell (value 0 when that cell has no data).
+ALG_API Geom3D_Error GetFlatnessPoints(const double* pData, GALVOZOGridMapParam param, const QTINGPOINT* refPointList, int refPointNum,
+                                       const int* roiWidthList, const int* roiHeightList, double* roiDataOut, const int* roiPieceLength,
+                                       int* roiPieceLengthOut, int* roiRowOut, int* roiColOut, int* startRowOut, int* startColOut,
+                                       QTINGPOINT* pointsOut)
+{
+    if (pData == nullptr || refPointList == nullptr || roiWidthList == nullptr || roiHeightList == nullptr || roiDataOut == nullptr
+        || roiPieceLength == nullptr || roiPieceLengthOut == nullptr || roiRowOut == nullptr || roiColOut == nullptr
+        || startRowOut == nullptr || startColOut == nullptr || pointsOut == nullptr || refPointNum < 1)
+    {
+        return GEOM3D_ERROR_INPUT_PARAM;
+    }
+    long offset = 0;
+    for (int k = 0; k < refPointNum; k++)
+    {
+        int col = (int)std::lround(refPointList[k].x), row = (int)std::lround(refPointList[k].y);
+        int top = std::max(0, row - roiHeightList[k]), bottom = std::min(param.Row - 1, row + roiHeightList[k]);
+        int left = std::max(0, col - roiWidthList[k]), right = std::min(param.Col - 1, col + roiWidthList[k]);
+        int rows = std::max(0, bottom - top + 1), cols = std::max(0, right - left + 1);
+        for (int i = 0; i < rows; i++)
+        {
+            for (int j = 0; j < cols; j++)
+            {
+                roiDataOut[offset + i * cols + j] = pData[(top + i) * param.Col + left + j];
+            }
+        }
+        roiRowOut[k] = rows;
+        roiColOut[k] = cols;
+        startRowOut[k] = top;
+        startColOut[k] = left;
+        roiPieceLengthOut[k] = rows * cols;
+        bool inside = row >= 0 && row < param.Row && col >= 0 && col < param.Col;
+        double v = inside && IsValid(pData[row * param.Col + col]) ? pData[row * param.Col + col] : 0;
+        pointsOut[k] = CellToPoint(param, row, col, v);
+        offset += roiPieceLength[k];
+    }
+    return GEOM3D_SOLVE_OK;
 }
