@@ -201,7 +201,7 @@ namespace GALVOZO.CSharp.DataStruct
 
         public double MaxDepth { get { return GetDepth(Math.Max); } }
 
-        public static bool IsValidValue(double value)
+        internal static bool IsValidValue(double value)
         {
             return !double.IsNaN(value) && value < 9999;
         }
