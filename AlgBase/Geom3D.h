@@ -60,6 +60,11 @@ inline QTINGPOINT CellToPoint(const GALVOZOGridMapParam& param, int i, int j, do
     return { j * m[0] + i * m[1] + v * m[2] + m[3], j * m[4] + i * m[5] + v * m[6] + m[7], j * m[8] + i * m[9] + v * m[10] + m[11] };
 }
 
+inline bool IsZero(GALVOZOVector v)
+{
+    return v.i == 0 && v.j == 0 && v.k == 0;
+}
+
 inline double Dot(QTINGPOINT p, GALVOZOVector v)
 {
     return p.x * v.i + p.y * v.j + p.z * v.k;
@@ -74,11 +79,11 @@ inline double Distance(QTINGPOINT a, QTINGPOINT b)
 inline double PlaneDistance(QTINGPOINT p, GALVOZOPlane plane)
 {
     GALVOZOVector n = plane.normal;
-    double length = std::sqrt(n.i * n.i + n.j * n.j + n.k * n.k);
-    if (length == 0)
+    if (IsZero(n))
     {
         return 0;
     }
+    double length = std::sqrt(n.i * n.i + n.j * n.j + n.k * n.k);
     QTINGPOINT d = { p.x - plane.point.x, p.y - plane.point.y, p.z - plane.point.z };
     return Dot(d, n) / length;
 }

@@ -43,6 +43,20 @@ static bool FitZPlane(ForEach forEach, double& a, double& b, double& c, QTINGPOI
     return true;
 }
 
+// The values of the valid cells strictly between low and high.
+static std::vector<double> ValidValues(const double* pData, int n, double low, double high)
+{
+    std::vector<double> values;
+    for (int k = 0; k < n; k++)
+    {
+        if (IsValid(pData[k]) && pData[k] > low && pData[k] < high)
+        {
+            values.push_back(pData[k]);
+        }
+    }
+    return values;
+}
+
 ALG_API Geom3D_Error FitPlane(const QTINGPOINT* points, int length, GALVOZOPlane* planeOut)
 {
     if (points == nullptr || planeOut == nullptr || length < 3)
@@ -67,7 +81,7 @@ ALG_API Geom3D_Error GetDistancePoints2Plane(const QTINGPOINT* points, int lengt
     {
         return GEOM3D_ERROR_POINTS_NOT_ENOUGH;
     }
-    if (plane.normal.i == 0 && plane.normal.j == 0 && plane.normal.k == 0)
+    if (IsZero(plane.normal))
     {
         return GEOM3D_ERROR_VECTOR_ZERO;
     }
@@ -305,14 +319,7 @@ ALG_API Geom3D_Error GetMinMaxWithPoint(const double* pData, GALVOZOGridMapParam
     {
         return GEOM3D_ERROR_INPUT_PARAM;
     }
-    std::vector<double> values;
-    for (int k = 0; k < param.Row * param.Col; k++)
-    {
-        if (IsValid(pData[k]) && pData[k] < heightThreshold)
-        {
-            values.push_back(pData[k]);
-        }
-    }
+    std::vector<double> values = ValidValues(pData, param.Row * param.Col, -INFINITY, heightThreshold);
     if (values.empty())
     {
         return GEOM3D_ERROR_NO_3D_POINTSET;
@@ -361,11 +368,6 @@ ALG_API Geom3D_Error GetCorrectPointsWithPlane3(QTINGPOINT* pointsIn, int length
         pointsIn[k].z = PlaneDistance(pointsIn[k], plane);
     }
     return GEOM3D_SOLVE_OK;
-}
-
-static bool IsZero(GALVOZOVector v)
-{
-    return v.i == 0 && v.j == 0 && v.k == 0;
 }
 
 // Orders the points by their projection on vector (largest first for Max, smallest first for
@@ -520,14 +522,7 @@ ALG_API Geom3D_Error GetBoardPoints(const double* pData, GALVOZOGridMapParam par
     {
         return GEOM3D_ERROR_INPUT_PARAM;
     }
-    std::vector<double> values;
-    for (int k = 0; k < param.Row * param.Col; k++)
-    {
-        if (IsValid(pData[k]))
-        {
-            values.push_back(pData[k]);
-        }
-    }
+    std::vector<double> values = ValidValues(pData, param.Row * param.Col, -INFINITY, INFINITY);
     if (values.empty())
     {
         return GEOM3D_ERROR_NO_3D_POINTSET;
@@ -633,14 +628,7 @@ ALG_API int GetPointsFromHeightMap(const float* heightMap, const QTINGPOINT* ver
             rawData[r * pcCols + c] = edge ? INVALID_VALUE : v;
         }
     }
-    std::vector<double> values;
-    for (int k = 0; k < n; k++)
-    {
-        if (IsValid(rawData[k]))
-        {
-            values.push_back(rawData[k]);
-        }
-    }
+    std::vector<double> values = ValidValues(rawData, n, -INFINITY, INFINITY);
     std::sort(values.begin(), values.end());
     *validCount = 0;
     for (int k = 0; k < n; k++)
@@ -698,14 +686,7 @@ ALG_API Geom3D_Error GetStatisticPoint(const double* pData, GALVOZOGridMapParam 
     {
         return GEOM3D_ERROR_INPUT_PARAM;
     }
-    std::vector<double> values;
-    for (int k = 0; k < param.Row * param.Col; k++)
-    {
-        if (IsValid(pData[k]) && pData[k] > baseHeight)
-        {
-            values.push_back(pData[k]);
-        }
-    }
+    std::vector<double> values = ValidValues(pData, param.Row * param.Col, baseHeight, INFINITY);
     if (values.empty())
     {
         return GEOM3D_ERROR_NO_3D_POINTSET;
