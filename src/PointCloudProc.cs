@@ -1444,12 +1444,9 @@ CSharpAlg
 
                 if (diff_index > 0)
                 {
-                    Array.Sort(diff);
-                    // This takes the median of the sorted array. The whole array is sorted,
-                    // including the zero entries left past diff_index, so skipped cells pull the
-                    // middle toward 0. For example, with 10 slots and 6 real differences, 4 zeros
-                    // share the sort.
-                    return_value = diff[diff.Length / 2];
+                    Array.Sort(diff, 0, diff_index);
+                    // The median of the differences collected; the unused slots past diff_index stay out.
+                    return_value = diff[diff_index / 2];
                 }
             }
 

@@ -26,6 +26,11 @@ namespace GALVOZO.CSharpAlg.Tests
                     fov1[r * 6 + c] = surface(4 + c, r) - 0.5f;
                 }
             }
+            // Five of the second FOV's eight overlap cells hold no height.
+            foreach (int empty in new[] { 0, 1, 6, 7, 12 })
+            {
+                fov1[empty] = 0;
+            }
             int ret;
             string errorMsg;
             fixed (float* p0 = fov0, p1 = fov1, merged = canvas)
