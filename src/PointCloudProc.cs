@@ -1069,21 +1069,29 @@ CSharpAlg
                 {
                     return Geom3D_Error.GEOM3D_ERROR_INPUT_PARAM;
                 }
-                boundary_mirror_process(rows_temp, cols_temp, maskLeftTopPosX, maskLeftTopPosY, ref maskRows, ref maskCols, out errorMsg, out left_top_mask_new_x, out left_top_mask_new_y);
-                if (errorMsg != string.Empty)
-                {
-                    return Geom3D_Error.GEOM3D_ERROR_INPUT_PARAM;
-                }
             }
 
-            // Down-sampled input halves the box coordinates. The mirror step below must then see
-            // the halved values, so this scaling has to come first.
+            // Down-sampled input halves the box and mask coordinates. The mirror steps below must
+            // then see the halved values, so this scaling has to come first.
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2)//如果图像传进来的时候就是 需要对点云/2 ；滤波进来的points，传过来的角点坐标是校正数据——》角点坐标需要除以2
             {
                 leftTopPosX = (int)(leftTopPosX / (int)DownSampleSize);
                 leftTopPosY = (int)(leftTopPosY / (int)DownSampleSize);
                 rows = rows / (int)DownSampleSize;
                 cols = cols / (int)DownSampleSize;
+                maskLeftTopPosX = maskLeftTopPosX / (int)DownSampleSize;
+                maskLeftTopPosY = maskLeftTopPosY / (int)DownSampleSize;
+                maskRows = maskRows / (int)DownSampleSize;
+                maskCols = maskCols / (int)DownSampleSize;
+            }
+
+            if (isMask == true)
+            {
+                boundary_mirror_process(rows_temp, cols_temp, maskLeftTopPosX, maskLeftTopPosY, ref maskRows, ref maskCols, out errorMsg, out left_top_mask_new_x, out left_top_mask_new_y);
+                if (errorMsg != string.Empty)
+                {
+                    return Geom3D_Error.GEOM3D_ERROR_INPUT_PARAM;
+                }
             }
 
             int left_top_new_x = 0;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using GALVOZO.CSharp.DataStruct;
 using GALVOZO.InterfaceStruct;
@@ -130,6 +131,17 @@ namespace GALVOZO.CSharpAlg.Tests
                     Assert.Equal(masked ? 9999 : 1, raw[i, j]);
                 }
             }
+
+            // A down-sampled map takes box and mask in full-size pixels, both halved: box (2, 1) of
+            // 3 x 4 = map rows 6..8, columns 2..5; mask (3, 2) of 1 x 2 = cells 703 and 704.
+            double[] mat = QTINGCOORD.GetMCS().matrix;
+            mat[0] = mat[5] = 2 * PointCloudProc.PixelSizeXY;
+            QTINGPOINTSET downSampled = new QTINGPOINTSET(new GALVOZOGridMapList(new List<GALVOZOGridMap> { new GALVOZOGridMap(TestGrid.Make(10, 8, (i, j) => 100 * i + j), mat) }));
+
+            ret = PointCloudProc.CropCorrectedPointsWithMask(downSampled, 4, 2, 6, 8, true, 6, 4, 2, 4, out errorMsg, out cropped);
+
+            Assert.Equal(Geom3D_Error.GEOM3D_SOLVE_OK, ret);
+            Assert.Equal(new double[,] { { 602, 603, 604, 605 }, { 702, 9999, 9999, 705 }, { 802, 803, 804, 805 } }, TestGrid.Raw(cropped));
         }
 
         [Fact]
