@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using GALVOZO.CSharp.DataStruct;
 using GALVOZO.InterfaceStruct;
@@ -134,9 +133,7 @@ namespace GALVOZO.CSharpAlg.Tests
 
             // A down-sampled map takes box and mask in full-size pixels, both halved: box (2, 1) of
             // 3 x 4 = map rows 6..8, columns 2..5; mask (3, 2) of 1 x 2 = cells 703 and 704.
-            double[] mat = QTINGCOORD.GetMCS().matrix;
-            mat[0] = mat[5] = 2 * PointCloudProc.PixelSizeXY;
-            QTINGPOINTSET downSampled = new QTINGPOINTSET(new GALVOZOGridMapList(new List<GALVOZOGridMap> { new GALVOZOGridMap(TestGrid.Make(10, 8, (i, j) => 100 * i + j), mat) }));
+            QTINGPOINTSET downSampled = TestGrid.Set(TestGrid.Make(10, 8, (i, j) => 100 * i + j), 2);
 
             ret = PointCloudProc.CropCorrectedPointsWithMask(downSampled, 4, 2, 6, 8, true, 6, 4, 2, 4, out errorMsg, out cropped);
 

@@ -5,14 +5,15 @@ using GALVOZO.CSharpAlg;
 namespace GALVOZO.CSharpAlg.Tests
 {
     /// <summary>
-    /// Grid sets as the program builds them: one full-size map (mat[0] = mat[5] = PixelSizeXY).
+    /// Grid sets as the program builds them: one map, full-size (mat[0] = mat[5] = PixelSizeXY) or
+    /// down-sampled (twice that).
     /// </summary>
     internal static class TestGrid
     {
-        public static QTINGPOINTSET Set(double[,] raw)
+        public static QTINGPOINTSET Set(double[,] raw, int downSample = 1)
         {
             double[] mat = QTINGCOORD.GetMCS().matrix;
-            mat[0] = mat[5] = PointCloudProc.PixelSizeXY;
+            mat[0] = mat[5] = downSample * PointCloudProc.PixelSizeXY;
             return new QTINGPOINTSET(new GALVOZOGridMapList(new List<GALVOZOGridMap> { new GALVOZOGridMap(raw, mat) }));
         }
 
