@@ -1542,16 +1542,16 @@ CSharpAlg
             uint merge_cols = max_point.X - min_point.X + 1;
 
 
-            // The temporary canvas is unmanaged memory and must be freed on every return path. The
-            // early error exits below free it explicitly.
-            IntPtr tmp = Marshal.AllocHGlobal((IntPtr)(merge_rows * merge_cols));
+            // The temporary canvas is unmanaged memory, one float a cell, and must be freed on every
+            // return path. The early error exits below free it explicitly.
+            IntPtr tmp = Marshal.AllocHGlobal((IntPtr)(merge_rows * merge_cols * sizeof(float)));
 
             uint select_width = 3;
             if (idealVertexPointList.Count == 1)
             {
                 // With a single FOV there is nothing to align, so its buffer is copied straight
                 // onto the canvas.
-                uint copySize = Convert.ToUInt32(widthList[0] * heightList[0]);
+                uint copySize = Convert.ToUInt32(widthList[0] * heightList[0] * sizeof(float));
                 if (0 == copySize)
                 {
                     Marshal.FreeHGlobal(tmp);
