@@ -179,7 +179,7 @@ CSharpAlg
         /// <param name="points0"></param>
         /// <returns></returns>
         [DllImport(@"AlgBase\GALVOZO.AlgProcess2.dll", EntryPoint = "RansacFilterPoints", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern Geom3D_Error RansacFilterPoints(ref QTINGPOINT pointsIn, int length, double disThreshold, int filterFlag, ref QTINGPOINT points0, int lengthOut);
+        internal static extern Geom3D_Error RansacFilterPoints(ref QTINGPOINT pointsIn, int length, double disThreshold, int filterFlag, ref QTINGPOINT points0, ref int lengthOut);
 
         /// <summary>
         /// RANSAC提取内点
@@ -2449,7 +2449,7 @@ CSharpAlg
             }
             QTINGPOINT[] pointsT = new QTINGPOINT[pointsIn.Length];
             int lengthOut = 0;
-            Geom3D_Error retVal = RansacFilterPoints(ref pointsIn.Points[0], pointsIn.Length, disThreshold, filterFlag, ref pointsT[0], lengthOut);
+            Geom3D_Error retVal = RansacFilterPoints(ref pointsIn.Points[0], pointsIn.Length, disThreshold, filterFlag, ref pointsT[0], ref lengthOut);
             if (retVal != Geom3D_Error.GEOM3D_SOLVE_OK)
             {
                 return retVal;
