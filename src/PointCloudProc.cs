@@ -1775,10 +1775,9 @@ CSharpAlg
                     float diff_temp = ComputeRepeatRegionHeightDiff(cornerPointList[j], cornerPointList[i],
                         fovCol, fovRow, fovCol, fovRow, imgDataList[j], imgDataList[i]);
 
-                    // Only positive differences are kept. A neighbour whose overlap yields 0 (no
-                    // overlap, or no common valid cells) or a negative median adds nothing to the
-                    // average.
-                    if (diff_temp > 0)
+                    // A neighbour whose overlap yields 0 (no overlap, or no common valid cells)
+                    // adds nothing to the average; a negative median is a real difference.
+                    if (diff_temp != 0)
                     {
                         tempDiffList.Add(diff_temp);
                         tempIdList.Add(j);

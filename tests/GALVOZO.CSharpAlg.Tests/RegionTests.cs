@@ -12,39 +12,42 @@ namespace GALVOZO.CSharpAlg.Tests
     public class RegionTests
     {
         [Fact]
-        public unsafe void MergeFovData_ShiftsLowerFovOntoContinuousSlope()
+        public unsafe void MergeFovData_ShiftsLowerAndHigherFovOntoContinuousSlope()
         {
             // One surface s(x, y) = 1 + 0.1x + 0.3y seen by two 4 x 6 FOVs at x = 0 and x = 4; the
-            // second reads 0.5 low. They overlap in columns 4 and 5.
+            // second reads 0.5 low, then 0.5 high. They overlap in columns 4 and 5.
             Func<int, int, float> surface = (x, y) => 1 + 0.1f * x + 0.3f * y;
-            float[] fov0 = new float[24], fov1 = new float[24], canvas = new float[40];
-            for (int r = 0; r < 4; r++)
+            foreach (float offset in new[] { -0.5f, 0.5f })
             {
-                for (int c = 0; c < 6; c++)
+                float[] fov0 = new float[24], fov1 = new float[24], canvas = new float[40];
+                for (int r = 0; r < 4; r++)
                 {
-                    fov0[r * 6 + c] = surface(c, r);
-                    fov1[r * 6 + c] = surface(4 + c, r) - 0.5f;
+                    for (int c = 0; c < 6; c++)
+                    {
+                        fov0[r * 6 + c] = surface(c, r);
+                        fov1[r * 6 + c] = surface(4 + c, r) + offset;
+                    }
                 }
-            }
-            // Five of the second FOV's eight overlap cells hold no height.
-            foreach (int empty in new[] { 0, 1, 6, 7, 12 })
-            {
-                fov1[empty] = 0;
-            }
-            int ret;
-            string errorMsg;
-            fixed (float* p0 = fov0, p1 = fov1, merged = canvas)
-            {
-                ret = PointCloudProc.MergeFovData(new List<IntPtr> { (IntPtr)p0, (IntPtr)p1 },
-                    new List<PointCloudProc.PT> { new PointCloudProc.PT(0, 0), new PointCloudProc.PT(4, 0) }, 4, 6, (IntPtr)merged, 4, 10, out errorMsg);
-            }
-
-            Assert.Equal(0, ret);
-            for (int r = 0; r < 4; r++)
-            {
-                for (int c = 0; c < 10; c++)
+                // Five of the second FOV's eight overlap cells hold no height.
+                foreach (int empty in new[] { 0, 1, 6, 7, 12 })
                 {
-                    Assert.Equal(surface(c, r), canvas[r * 10 + c], 4);
+                    fov1[empty] = 0;
+                }
+                int ret;
+                string errorMsg;
+                fixed (float* p0 = fov0, p1 = fov1, merged = canvas)
+                {
+                    ret = PointCloudProc.MergeFovData(new List<IntPtr> { (IntPtr)p0, (IntPtr)p1 },
+                        new List<PointCloudProc.PT> { new PointCloudProc.PT(0, 0), new PointCloudProc.PT(4, 0) }, 4, 6, (IntPtr)merged, 4, 10, out errorMsg);
+                }
+
+                Assert.Equal(0, ret);
+                for (int r = 0; r < 4; r++)
+                {
+                    for (int c = 0; c < 10; c++)
+                    {
+                        Assert.Equal(surface(c, r), canvas[r * 10 + c], 4);
+                    }
                 }
             }
         }
