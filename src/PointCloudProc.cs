@@ -567,9 +567,8 @@ CSharpAlg
                 return;
             }
             // The area share is the number of points inside the height band over all valid points.
-            // It is clamped to 1 in case the native counts overlap. A zero total gives infinity or
-            // NaN before the clamp.
-            areaPercent = (double)validCount / (double)(iTotalCount);
+            // It is clamped to 1 in case the native counts overlap. A zero total gives 0.
+            areaPercent = iTotalCount > 0 ? (double)validCount / (double)(iTotalCount) : 0;
             if (areaPercent > 1.0f)
                 areaPercent = 1.0f;
             GALVOZOGridMap mapLimited = new GALVOZOGridMap(pDataLimited, param.Mat);
