@@ -646,7 +646,12 @@ CSharpAlg
             // needs at least 3 points.
             var points = RemoveInvalidValue(pointSetTemp);
             GALVOZOPlane plane0 = new GALVOZOPlane();
-            GeometryProc.FitPlane(points, ref plane0);
+            Geom3D_Error retVal = GeometryProc.FitPlane(points, ref plane0);
+            if (retVal != Geom3D_Error.GEOM3D_SOLVE_OK)
+            {
+                errorMsg = retVal.ToString();
+                return;
+            }
             GALVOZOPlane plane1 = new GALVOZOPlane(new QTINGPOINT(0, 0, 0), new GALVOZOVector(0, 0, 1));
             GALVOZOAngle anlgeT = new GALVOZOAngle();
             GeometryProc.GetAngle2Planes(plane0, plane1, true, ref anlgeT);
