@@ -742,6 +742,11 @@ CSharpAlg
             double minZ = 0;
             double maxZ = 0;
             retVal = GetHeightSum(ref pDataLimited[0, 0], param, ref minZ, ref maxZ, ref area);
+            if (retVal != Geom3D_Error.GEOM3D_SOLVE_OK)
+            {
+                errorMsg = retVal.ToString();
+                return;
+            }
 
             var pointTemp = new List<QTINGPOINT>();
             double[] mat = pointsIn.MapList.GridMapList[0].Param.Mat;
