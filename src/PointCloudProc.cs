@@ -1900,7 +1900,7 @@ CSharpAlg
                         return;
                     }
 
-                    Mat imgMat = Mat.FromPixelData(rows, cols, OpenCvSharp.MatType.CV_8UC3, imgPtrOut);
+                    using Mat imgMat = Mat.FromPixelData(rows, cols, OpenCvSharp.MatType.CV_8UC3, imgPtrOut);
                     // The image copy is flipped top to bottom in place, so it shares the row order
                     // of the flipped height map.
                     Cv2.Flip(imgMat, imgMat, OpenCvSharp.FlipMode.X);
