@@ -2018,13 +2018,10 @@ CSharpAlg
         /// <param name="errorMsg"></param>
         /// <param name="cellHeight"></param>
         /// <param name="baseHeight"></param>
-        public static void AutoComputeCellHeight(QTINGPOINTSET correctedPoints, out string errorMsg, out double cellHeight, double baseHeight = 100)
+        public static void AutoComputeCellHeight(QTINGPOINTSET correctedPoints, out string errorMsg, out double cellHeight, double baseHeight = 35)
         {
             errorMsg = string.Empty;
             cellHeight = 0;
-            // The baseHeight parameter is overwritten, so every call uses a base of 35 whatever
-            // the caller passed.
-            baseHeight = 35;
 
             if (!correctedPoints.IsValid || correctedPoints.Length < 1)
             {
