@@ -2117,6 +2117,9 @@ CSharpAlg
                 pointList_Temp.Add(new QTINGPOINT(ptx, pty, pointList[i].z));
             }
 
+            // The sizes are scaled on copies, so the caller's lists keep the sizes it passed.
+            roiWidthList = new List<int>(roiWidthList);
+            roiHeightList = new List<int>(roiHeightList);
             for (int i = 0; i < roiWidthList.Count; i++)
             {
                 // Integer division can shrink small boxes below 7. The loop below raises them back
