@@ -110,11 +110,11 @@ CSharpAlg
         public static extern int NormalFilterDouble(ref double data_in, int rows, int cols, double filter_angle, ref double data_out);
 
 
-        [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = ("CopyDiffTypeMeomery2"), CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = "CopyDiffTypeMeomery2", CallingConvention = CallingConvention.Cdecl)]
         internal static extern int CopyDiffTypeMeomery2(IntPtr srcData, IntPtr dstData, uint dataCount);
 
 
-        [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = ("GetPointSetTransform"), CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = "GetPointSetTransform", CallingConvention = CallingConvention.Cdecl)]
         internal static extern Geom3D_Error GetPointSetTransform(ref QTINGPOINT pointsIn, int length, ref double matrix, ref QTINGPOINT pointsOut);
 
         [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = "GetExtremePointFromPoints", CallingConvention = CallingConvention.Cdecl)]
@@ -132,7 +132,7 @@ CSharpAlg
 
         public static double PixelSizeXY { get; set; } = 3.15;
 
-        public static double LimitZ { get; set; } = 50.0f; // 默认数据有效最大深度为50um;
+        public static double LimitZ { get; set; } = 50.0; // 默认数据有效最大深度为50um;
 
         private static int DownSampleSize { get; } = 2;
 
@@ -345,10 +345,10 @@ CSharpAlg
                 // A down-sampled map has each cell covering DownSampleSize source pixels. Both the
                 // scale and the origin offset are therefore multiplied by 2. For example,
                 // leftTopPosX 100 maps to 100 × 3.15 × 2 = 630.
-                mat[3] = leftTopPosX * PixelSizeXY * (int)DownSampleSize;
-                mat[7] = leftTopPosY * PixelSizeXY * (int)DownSampleSize;
-                mat[0] = mat[0] * PixelSizeXY * (int)DownSampleSize;
-                mat[5] = mat[5] * PixelSizeXY * (int)DownSampleSize;
+                mat[3] = leftTopPosX * PixelSizeXY * DownSampleSize;
+                mat[7] = leftTopPosY * PixelSizeXY * DownSampleSize;
+                mat[0] = mat[0] * PixelSizeXY * DownSampleSize;
+                mat[5] = mat[5] * PixelSizeXY * DownSampleSize;
             }
             // Z is scaled by the rounded pixel size, so it matches the 1000/PixelSizeZ factor the
             // native code applied when building heights.
@@ -483,8 +483,8 @@ CSharpAlg
         private static void reset_box_row_col(List<QTINGPOINT> vertext_point_list, int offset_rows, int offset_cols, out List<QTINGPOINT> vetext_point_list_out)
         {
             vetext_point_list_out = new List<QTINGPOINT>();
-            double x = 0.0f;
-            double y = 0.0f;
+            double x = 0.0;
+            double y = 0.0;
             for (int i = 0; i < vertext_point_list.Count; i++)
             {
                 x = vertext_point_list[i].x;
@@ -547,13 +547,13 @@ CSharpAlg
             {
                 // Integer division truncates, so odd offsets lose half a pixel. For example, 101
                 // becomes 50.
-                offsetRows = (int)(offsetRows / DownSampleSize);
-                offsetCols = offsetCols / (int)DownSampleSize;
-                lastRows = lastRows / (int)DownSampleSize;
+                offsetRows = offsetRows / DownSampleSize;
+                offsetCols = offsetCols / DownSampleSize;
+                lastRows = lastRows / DownSampleSize;
                 for (int i = 0; i < vertxt_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / (int)DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / (int)DownSampleSize;
+                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
+                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
                     vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
                 }
             }
@@ -568,9 +568,9 @@ CSharpAlg
             }
             // The area share is the number of points inside the height band over all valid points.
             // It is clamped to 1 in case the native counts overlap. A zero total gives 0.
-            areaPercent = iTotalCount > 0 ? (double)validCount / (double)(iTotalCount) : 0;
-            if (areaPercent > 1.0f)
-                areaPercent = 1.0f;
+            areaPercent = iTotalCount > 0 ? (double)validCount / iTotalCount : 0;
+            if (areaPercent > 1.0)
+                areaPercent = 1.0;
             GALVOZOGridMap mapLimited = new GALVOZOGridMap(pDataLimited, param.Mat);
 
             var vertexTemp = new List<QTINGPOINT>();
@@ -631,13 +631,13 @@ CSharpAlg
             map_to_pc(mapIn, out pointSetTemp);
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2) //downsize模式 所有原始传进来的选框坐标都需要除以 2
             {
-                offsetRows = (int)(offsetRows / DownSampleSize);
-                offsetCols = offsetCols / (int)DownSampleSize;
-                lastRows = lastRows / (int)DownSampleSize;
+                offsetRows = offsetRows / DownSampleSize;
+                offsetCols = offsetCols / DownSampleSize;
+                lastRows = lastRows / DownSampleSize;
                 for (int i = 0; i < vertxt_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / (int)DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / (int)DownSampleSize;
+                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
+                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
                     vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
                 }
             }
@@ -704,13 +704,13 @@ CSharpAlg
 
             if (Math.Abs(param.Mat[0] - PixelSizeXY) > 2) //downsize模式 所有原始传进来的选框坐标都需要除以 2
             {
-                offsetRows = (int)(offsetRows / DownSampleSize);
-                offsetCols = offsetCols / (int)DownSampleSize;
-                lastRows = lastRows / (int)DownSampleSize;
+                offsetRows = offsetRows / DownSampleSize;
+                offsetCols = offsetCols / DownSampleSize;
+                lastRows = lastRows / DownSampleSize;
                 for (int i = 0; i < vertxt_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / (int)DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / (int)DownSampleSize;
+                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
+                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
                     vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
                 }
             }
@@ -775,7 +775,7 @@ CSharpAlg
             boundingBoxOut.Width = vectTemp.GetLength2D();
             boundingBoxOut.Height = maxZ - minZ;
             // The 0.25 factors average the four corners. This assumes exactly four vertices.
-            boundingBoxOut.CenterPoint = new QTINGPOINT(xTotal * 0.25f, yTotal * 0.25f, (minZ + maxZ) * 0.5f);
+            boundingBoxOut.CenterPoint = new QTINGPOINT(xTotal * 0.25, yTotal * 0.25, (minZ + maxZ) * 0.5);
             // The box angle is the arccos of the width edge's X component. It lies in 0–π and does
             // not tell an upward slope from a downward one.
             boundingBoxOut.rad = Math.Acos(vectTemp.Unit().i);
@@ -819,13 +819,13 @@ CSharpAlg
             reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertxt_point_list_reset);
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2) //downsize模式 所有原始传进来的选框坐标都需要除以 2
             {
-                offsetRows = (int)(offsetRows / DownSampleSize);
-                offsetCols = offsetCols / (int)DownSampleSize;
-                lastRows = lastRows / (int)DownSampleSize;
+                offsetRows = offsetRows / DownSampleSize;
+                offsetCols = offsetCols / DownSampleSize;
+                lastRows = lastRows / DownSampleSize;
                 for (int i = 0; i < vertxt_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / (int)DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / (int)DownSampleSize;
+                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
+                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
                     vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
                 }
             }
@@ -930,7 +930,7 @@ CSharpAlg
             boundingBoxOut.Length = vectTemp1.GetLength2D(); ;
             boundingBoxOut.Width = vectTemp.GetLength2D();
             boundingBoxOut.Height = maxDepth - minDepth;
-            boundingBoxOut.CenterPoint = new QTINGPOINT(xTotal * 0.25f, yTotal * 0.25f, (minDepth + maxDepth) * 0.5f);
+            boundingBoxOut.CenterPoint = new QTINGPOINT(xTotal * 0.25, yTotal * 0.25, (minDepth + maxDepth) * 0.5);
             boundingBoxOut.rad = Math.Acos(vectTemp.Unit().i);
         }
 
@@ -1084,14 +1084,14 @@ CSharpAlg
             // then see the halved values, so this scaling has to come first.
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2)//如果图像传进来的时候就是 需要对点云/2 ；滤波进来的points，传过来的角点坐标是校正数据——》角点坐标需要除以2
             {
-                leftTopPosX = (int)(leftTopPosX / (int)DownSampleSize);
-                leftTopPosY = (int)(leftTopPosY / (int)DownSampleSize);
-                rows = rows / (int)DownSampleSize;
-                cols = cols / (int)DownSampleSize;
-                maskLeftTopPosX = maskLeftTopPosX / (int)DownSampleSize;
-                maskLeftTopPosY = maskLeftTopPosY / (int)DownSampleSize;
-                maskRows = maskRows / (int)DownSampleSize;
-                maskCols = maskCols / (int)DownSampleSize;
+                leftTopPosX = leftTopPosX / DownSampleSize;
+                leftTopPosY = leftTopPosY / DownSampleSize;
+                rows = rows / DownSampleSize;
+                cols = cols / DownSampleSize;
+                maskLeftTopPosX = maskLeftTopPosX / DownSampleSize;
+                maskLeftTopPosY = maskLeftTopPosY / DownSampleSize;
+                maskRows = maskRows / DownSampleSize;
+                maskCols = maskCols / DownSampleSize;
             }
 
             if (isMask == true)
@@ -1212,10 +1212,10 @@ CSharpAlg
             }
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2)//如果图像传进来的时候就是 需要对点云/2 ；滤波进来的points，传过来的角点坐标是校正数据——》角点坐标需要除以2
             {
-                leftTopPosX = (int)(leftTopPosX / (int)DownSampleSize);
-                leftTopPosY = (int)(leftTopPosY / (int)DownSampleSize);
-                rows = rows / (int)DownSampleSize;
-                cols = cols / (int)DownSampleSize;
+                leftTopPosX = leftTopPosX / DownSampleSize;
+                leftTopPosY = leftTopPosY / DownSampleSize;
+                rows = rows / DownSampleSize;
+                cols = cols / DownSampleSize;
             }
             int rows_temp = mapIn.Param.Row;
             int cols_temp = mapIn.Param.Col;
@@ -1306,7 +1306,7 @@ CSharpAlg
             {
                 // Points at or above LimitZ are treated as invalid depth and dropped. The default
                 // LimitZ is 50.
-                if ((double)pointsIn.Points[i].z >= LimitZ)
+                if (pointsIn.Points[i].z >= LimitZ)
                 {
                     continue;
                 }
@@ -1363,9 +1363,9 @@ CSharpAlg
             // combined size. For example, x1=0,w1=10 and x2=8,w2=10 give |0+10-8-18| = 16 <= 20,
             // which is an overlap.
             uint x_dist = (uint)Math.Abs((long)left_top_x1 + right_bottom_x1 - left_top_x2 - right_bottom_x2);
-            uint x_total_len = (uint)width1 + width2;
+            uint x_total_len = width1 + width2;
             uint y_dist = (uint)Math.Abs((long)left_top_y1 + right_bottom_y1 - left_top_y2 - right_bottom_y2);
-            uint y_total_len = (uint)height1 + height2;
+            uint y_total_len = height1 + height2;
 
             bool has_reg_flag = false;
             if (x_dist <= x_total_len && y_dist <= y_total_len)
@@ -1380,8 +1380,8 @@ CSharpAlg
 
                 // The right and bottom edges are left + size, one past the last cell, so the
                 // shared span is their difference.
-                reg_width = (uint)(right_x - left_x);
-                reg_height = (uint)(bottom_y - top_y);
+                reg_width = right_x - left_x;
+                reg_height = bottom_y - top_y;
 
                 // The overlap's top-left corner is returned relative to each map's own origin.
                 // These offsets index into the two height buffers separately.
@@ -1436,11 +1436,11 @@ CSharpAlg
                 //计算高度差异
                 for (uint i = 0; i < reg_height; i++)
                 {
-                    uint height_reg_row1 = (uint)p1_reg_left_top.Y + i;
-                    uint height_reg_row2 = (uint)p2_reg_left_top.Y + i;
+                    uint height_reg_row1 = p1_reg_left_top.Y + i;
+                    uint height_reg_row2 = p2_reg_left_top.Y + i;
 
-                    uint height_reg_col1 = (uint)p1_reg_left_top.X;
-                    uint height_reg_col2 = (uint)p2_reg_left_top.X;
+                    uint height_reg_col1 = p1_reg_left_top.X;
+                    uint height_reg_col2 = p2_reg_left_top.X;
                     for (uint j = 0; j < reg_width; j++)
                     {
                         uint offset1 = height_reg_row1 * width1 + height_reg_col1 + j;
@@ -1852,7 +1852,7 @@ CSharpAlg
                 planeOut = new GALVOZOPlane();
                 if (imgPtr == IntPtr.Zero || heightMapPtr == IntPtr.Zero || imgPtrOut == IntPtr.Zero)
                 {
-                    errorMsg = ("Height map pointer or img pointer is null!");
+                    errorMsg = "Height map pointer or img pointer is null!";
                     return;
                 }
                 double pixelPtrX = 0, pixelPtrY = 0;
@@ -2040,7 +2040,7 @@ CSharpAlg
 
             // The base height is converted into map Z units by dividing by the rounded pixel size.
             // For example, 35 / 3 is about 11.67.
-            double base_height_temp = (double)baseHeight / (double)PixelSizeZ;
+            double base_height_temp = baseHeight / PixelSizeZ;
             double baseHeightOut = 0;
             int window = 10;
             double step = 0.005; //根据数据精度调整间隔本例使用5um间隔
@@ -2107,8 +2107,8 @@ CSharpAlg
             int multiplier = 2;  //相当于downSampleSize 
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2) //downSample模式 选框的x y坐标需要除以二
             {
-                divide_factor = (int)DownSampleSize;
-                multiplier *= (int)DownSampleSize;//水平向右为x的正方向，垂直向下为Y正方向,宽度访问rawdata矩阵的列数，从左向右访问，高度访问矩阵的行数，从水平访问
+                divide_factor = DownSampleSize;
+                multiplier *= DownSampleSize;//水平向右为x的正方向，垂直向下为Y正方向,宽度访问rawdata矩阵的列数，从左向右访问，高度访问矩阵的行数，从水平访问
             }
             for (int i = 0; i < pointList.Count; i++)
             {
@@ -2389,7 +2389,7 @@ CSharpAlg
             }
             // The height threshold is converted into map Z units. For example, 200 / 3 is about
             // 66.7.
-            double threshold = (double)heightThreshold / PixelSizeZ;
+            double threshold = heightThreshold / PixelSizeZ;
 
             bool is_down_sample = false;
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2)//downsize模式
@@ -2711,7 +2711,7 @@ CSharpAlg
                     {
                         continue;
                     }
-                    xTemp = invMat[0] * j + invMat[1] * i + invMat[2] * (double)gridMap.RawData[i, j] + invMat[3];
+                    xTemp = invMat[0] * j + invMat[1] * i + invMat[2] * gridMap.RawData[i, j] + invMat[3];
                     if (xTemp < XMin_s || xTemp > XMax_s)
                     {
                         inverRawDatat[i, j] = 9999;
@@ -2854,8 +2854,8 @@ CSharpAlg
             {
                 // Negative coordinates clamp to 0 because the struct holds unsigned values.
                 // Convert.ToUInt32 rounds halves to even. For example, 2.5 becomes 2.
-                this.X = pt.x < 0.0f ? 0 : Convert.ToUInt32(pt.x);
-                this.Y = pt.y < 0.0f ? 0 : Convert.ToUInt32(pt.y);
+                this.X = pt.x < 0.0 ? 0 : Convert.ToUInt32(pt.x);
+                this.Y = pt.y < 0.0 ? 0 : Convert.ToUInt32(pt.y);
             }
 
             public PT(uint x, uint y)
