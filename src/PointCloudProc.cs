@@ -234,7 +234,7 @@ CSharpAlg
             {
                 // 9999 is the no-data height. A point is dropped if any coordinate is NaN or if z
                 // equals it.
-                if (!double.IsNaN(pointsIn[i].x) && !double.IsNaN(pointsIn[i].y) && !double.IsNaN(pointsIn[i].z) && pointsIn[i].z != 9999)
+                if (!double.IsNaN(pointsIn[i].x) && !double.IsNaN(pointsIn[i].y) && !double.IsNaN(pointsIn[i].z) && pointsIn[i].z != invalid_val)
                 {
                     points.Add(pointsIn[i]);
                 }
@@ -255,7 +255,7 @@ CSharpAlg
                 {
                     // Points are stored row-major in the same order as the grid cells, so pointId
                     // has to advance for invalid cells too.
-                    if (rawData[i, j] >= 9999)
+                    if (rawData[i, j] >= invalid_val)
                     {
                         pointId++;
                     }
@@ -1136,7 +1136,7 @@ CSharpAlg
                         {
                             // Masked cells are set to 9999, the value every stage here treats as
                             // no data.
-                            pDataLimited[i, j] = 9999;
+                            pDataLimited[i, j] = invalid_val;
                         }
             }
 
@@ -1150,8 +1150,8 @@ CSharpAlg
             {
                 // In down-sampled mode one cell spans two source pixels, so the crop origin in X
                 // and Y shifts by twice the pixel size per cell.
-                mat[3] = mat[3] + left_top_new_x * PixelSizeXY * 2;
-                mat[7] = mat[7] + left_top_new_y * PixelSizeXY * 2;
+                mat[3] = mat[3] + left_top_new_x * PixelSizeXY * DownSampleSize;
+                mat[7] = mat[7] + left_top_new_y * PixelSizeXY * DownSampleSize;
             }
             else
             {
@@ -1266,8 +1266,8 @@ CSharpAlg
                 mat[i] = mapIn.Param.Mat[i];
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2)
             {
-                mat[3] = mat[3] + left_top_new_x * PixelSizeXY * 2;
-                mat[7] = mat[7] + left_top_new_y * PixelSizeXY * 2;
+                mat[3] = mat[3] + left_top_new_x * PixelSizeXY * DownSampleSize;
+                mat[7] = mat[7] + left_top_new_y * PixelSizeXY * DownSampleSize;
             }
             else
             {
@@ -1450,7 +1450,7 @@ CSharpAlg
                         // skipped and never enter the difference list. Only pairs where both maps
                         // hold a real height are compared.
                         if (*(pheight_1 + offset1) == 0 || *(pheight_2 + offset2) == 0
-                            || *(pheight_1 + offset1) == 9999 || *(pheight_2 + offset2) == 9999)
+                            || *(pheight_1 + offset1) == invalid_val || *(pheight_2 + offset2) == invalid_val)
                         {
                             continue;
                         }
@@ -1939,7 +1939,7 @@ CSharpAlg
                     {
                         z = boardDataOut[i, j];
                         // Cells with the no-data value are left out of the first plane fit.
-                        if (z == 9999) continue;
+                        if (z == invalid_val) continue;
                         double x0 = j * mat[0] + i * mat[1] + mat[2] * z + mat[3];
                         double y0 = j * mat[4] + i * mat[5] + mat[6] * z + mat[7];
                         double z0 = j * mat[8] + i * mat[9] + mat[10] * z + mat[11];
@@ -2064,7 +2064,7 @@ CSharpAlg
         public static Geom3D_Error ComputeFlatness(QTINGPOINTSET correctedPoints, List<QTINGPOINT> pointList, out double
             flatness, out string errorMsg, double[] compensateValue, List<int> roiWidthList, List<int> roiHeightList, out QTINGPOINT[] flatPointsOut, out double[] flatDistanceOut, bool isCompensate = false, bool saveResult = false)
         {
-            flatness = 9999;
+            flatness = invalid_val;
             errorMsg = string.Empty;
             flatDistanceOut = null;
             flatPointsOut = null;
@@ -2318,7 +2318,7 @@ CSharpAlg
 
             for (int i = 0; i < flatDistanceOut.Length; i++)
             {
-                flatDistanceOut[i] = 9999;
+                flatDistanceOut[i] = invalid_val;
             }
             Geom3D_Error retVa = GeometryProc.GetDistancePoints2Plane(ref tempPointList.ToArray()[0], tempPointList.Count, tempPlane, ref flatDistanceOut[0]);
 
@@ -2707,20 +2707,20 @@ CSharpAlg
                     // Cells already empty are skipped. Cells outside the scaled box are set to
                     // 9999 in the same array, because inverRawDatat is the same buffer as the map
                     // data.
-                    if (double.IsNaN(gridMap.RawData[i, j]) || gridMap.RawData[i, j] == 9999)
+                    if (double.IsNaN(gridMap.RawData[i, j]) || gridMap.RawData[i, j] == invalid_val)
                     {
                         continue;
                     }
                     xTemp = invMat[0] * j + invMat[1] * i + invMat[2] * gridMap.RawData[i, j] + invMat[3];
                     if (xTemp < XMin_s || xTemp > XMax_s)
                     {
-                        inverRawDatat[i, j] = 9999;
+                        inverRawDatat[i, j] = invalid_val;
                         continue;
                     }
                     yTemp = invMat[4] * j + invMat[5] * i + invMat[6] * gridMap.RawData[i, j] + invMat[7];
                     if (yTemp < yMin_s || yTemp > yMax_s)
                     {
-                        inverRawDatat[i, j] = 9999;
+                        inverRawDatat[i, j] = invalid_val;
                         continue;
                     }
                 }
