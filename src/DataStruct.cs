@@ -113,13 +113,6 @@ namespace GALVOZO.CSharp.DataStruct
     }
 
     /// <summary>
-    /// 图像类型, PointCloudProc 只引用其名称
-    /// </summary>
-    public class QTINGIMAGE
-    {
-    }
-
-    /// <summary>
     /// 坐标系, matrix 为行优先 4x4 变换矩阵
     /// </summary>
     public class QTINGCOORD

@@ -2,18 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using static GALVOZO.CSharp.DataStruct.BOUNDINGBOX;
 using System.IO;
 
 using GALVOZO.InterfaceStruct;
 using GALVOZO.CSharp.DataStruct;
-using static GALVOZO.CSharp.DataStruct.QTINGIMAGE;
-using System.Drawing;
 
 using OpenCvSharp;
 
-namespace GALVOZO.
-CSharpAlg
+namespace GALVOZO.CSharpAlg
 {
     /// <summary>
     /// 点云处理类
