@@ -923,7 +923,7 @@ namespace GALVOZO.CSharpAlg
             GALVOZOVector vectTemp1 = new GALVOZOVector(vertexTemp[0], vertexTemp[1]);
             // Edge 0→1 gives the length and edge 0→last gives the width. With a 4-point box listed
             // around the perimeter these are the two sides meeting at corner 0.
-            boundingBoxOut.Length = vectTemp1.GetLength2D(); ;
+            boundingBoxOut.Length = vectTemp1.GetLength2D();
             boundingBoxOut.Width = vectTemp.GetLength2D();
             boundingBoxOut.Height = maxDepth - minDepth;
             boundingBoxOut.CenterPoint = new QTINGPOINT(xTotal * 0.25, yTotal * 0.25, (minDepth + maxDepth) * 0.5);
@@ -1067,7 +1067,7 @@ namespace GALVOZO.CSharpAlg
             int left_top_mask_new_x = 0;
             int left_top_mask_new_y = 0;
 
-            if (isMask == true)
+            if (isMask)
             {
                 boundary_protect(rows_temp, cols_temp, ref maskLeftTopPosX, ref maskLeftTopPosY, ref maskRows, ref maskCols, out errorMsg);
                 if (errorMsg != string.Empty)
@@ -1090,7 +1090,7 @@ namespace GALVOZO.CSharpAlg
                 maskCols = maskCols / DownSampleSize;
             }
 
-            if (isMask == true)
+            if (isMask)
             {
                 boundary_mirror_process(rows_temp, cols_temp, maskLeftTopPosX, maskLeftTopPosY, ref maskRows, ref maskCols, out errorMsg, out left_top_mask_new_x, out left_top_mask_new_y);
                 if (errorMsg != string.Empty)
@@ -1113,7 +1113,7 @@ namespace GALVOZO.CSharpAlg
             CropDepthDataByRectangle(ref mapIn.RawData[0, 0], mapIn.Param, left_top_new_x,
                                       left_top_new_y, rows, cols, ref pDataLimited[0, 0]);
 
-            if (isMask == true)
+            if (isMask)
             {
                 // The mirrored mask corner is converted to coordinates relative to the cropped
                 // rectangle, so it can index pDataLimited; the loops cover the mask's own cells.
@@ -2049,7 +2049,7 @@ namespace GALVOZO.CSharpAlg
             if (PixelSizeZ == 0)
             {
                 errorMsg = "请先设置属性PixelXY";
-                return; ;
+                return;
             }
             // The statistic height is scaled back by the pixel size into the caller's unit.
             cellHeight = baseHeightOut * PixelSizeZ;
@@ -2367,7 +2367,7 @@ namespace GALVOZO.CSharpAlg
                 return;
             }
 
-            if (isSaveImg == true && imgData == IntPtr.Zero)
+            if (isSaveImg && imgData == IntPtr.Zero)
             {
                 errorMsg = "设置保存轮廓图像时,图像数据不能为空!";
                 return;
@@ -2598,12 +2598,9 @@ namespace GALVOZO.CSharpAlg
         /// <param name="pointsOut"></param>
         public static void map_to_pc(GALVOZOGridMap map, out QTINGPOINTSET pointsOut)
         {
-            pointsOut = new QTINGPOINTSET();
             var tmp = new List<GALVOZOGridMap>();
             tmp.Add(map);
-            GALVOZOGridMapList bb = null;
-            bb = new GALVOZOGridMapList(tmp);
-            pointsOut = new QTINGPOINTSET(bb);
+            pointsOut = new QTINGPOINTSET(new GALVOZOGridMapList(tmp));
         }
 
         /// <summary>
@@ -2635,13 +2632,12 @@ namespace GALVOZO.CSharpAlg
             }
             // An empty set makes every division 0/0, which gives NaN coordinates. The caller
             // checks for an empty set before this.
-            var Point = new QTINGPOINT(xTotal / ptCount, yTotal / ptCount, zTotal / ptCount);
-            return Point;
+            return new QTINGPOINT(xTotal / ptCount, yTotal / ptCount, zTotal / ptCount);
         }
 
         private static void GetCenter(GALVOZOGridMap mapIn, ref QTINGPOINT pointO1)
         {
-            int ret = GetPointsCenter(ref mapIn.RawData[0, 0], mapIn.Param, ref pointO1);
+            GetPointsCenter(ref mapIn.RawData[0, 0], mapIn.Param, ref pointO1);
         }
 
         /// <summary>
@@ -2770,7 +2766,7 @@ namespace GALVOZO.CSharpAlg
                 var mapTempSet = new List<GALVOZOGridMap>();
                 mapTempSet.Add(mapTemp);
 
-                QTINGPOINT[] pointO1 = new QTINGPOINTSET((new GALVOZOGridMapList(mapTempSet))).Points;
+                QTINGPOINT[] pointO1 = new QTINGPOINTSET(new GALVOZOGridMapList(mapTempSet)).Points;
                 //测点集中心
                 QTINGPOINT pointsCenter = new QTINGPOINT();
                 GetPointsCenter(new QTINGPOINTSET(pointO1), ref pointsCenter);
