@@ -649,12 +649,12 @@ namespace GALVOZO.CSharpAlg
                 return;
             }
             GALVOZOPlane plane1 = new GALVOZOPlane(new QTINGPOINT(0, 0, 0), new GALVOZOVector(0, 0, 1));
-            GALVOZOAngle anlgeT = new GALVOZOAngle();
-            GeometryProc.GetAngle2Planes(plane0, plane1, true, ref anlgeT);
+            GALVOZOAngle planeAngle = new GALVOZOAngle();
+            GeometryProc.GetAngle2Planes(plane0, plane1, true, ref planeAngle);
             // The plane angle comes in radians and is converted to degrees. It is then folded into
             // 0–90, because a normal pointing down gives the supplementary angle. For example,
             // 178° becomes 2°.
-            angleOut = anlgeT.angle * 180 / Math.PI;
+            angleOut = planeAngle.angle * 180 / Math.PI;
             angleOut = angleOut > 90 ? (180 - angleOut) : angleOut;
             double minDepth = 0, maxDepth = 0;
             GetMinMax(ref mapIn.RawData[0, 0], mapIn.Param, ref minDepth, ref maxDepth);
@@ -2651,12 +2651,12 @@ namespace GALVOZO.CSharpAlg
         {
             pointsOut = new QTINGPOINTSET();
             //计算包含所有点的长方体尺寸
-            double anlgeT = angle * Math.PI / 180;
+            double angleRad = angle * Math.PI / 180;
             double[] q = QTINGCOORD.GetMCS().matrix;
-            q[0] = Math.Cos(anlgeT);
-            q[1] = -Math.Sin(anlgeT);
-            q[4] = Math.Sin(anlgeT);
-            q[5] = Math.Cos(anlgeT);
+            q[0] = Math.Cos(angleRad);
+            q[1] = -Math.Sin(angleRad);
+            q[4] = Math.Sin(angleRad);
+            q[5] = Math.Cos(angleRad);
             QTINGCOORD coord = QTINGCOORD.GetMCS();
             coord.matrix = q;
 
@@ -2667,27 +2667,24 @@ namespace GALVOZO.CSharpAlg
             double[,] inverRawData = mapIn.RawData;
             double[] invMat = coord.GetInverseMatrix().matrix;
             GALVOZOGridMap gridMap = new GALVOZOGridMap(inverRawData, invMat);
-            QTINGPOINT qTINGPOINTIN;
-            qTINGPOINTIN = new QTINGPOINT();
+            QTINGPOINT center = new QTINGPOINT();
             //计算出变换后的MapIn的中心点
-            GetCenter(gridMap, ref qTINGPOINTIN);
+            GetCenter(gridMap, ref center);
 
-            QTINGPOINT qTINGPOINTIN_SCALE;
-            qTINGPOINTIN_SCALE = new QTINGPOINT();
-            QTINGPOINT qTINGPOINTIN_SCALE1;
-            qTINGPOINTIN_SCALE1 = new QTINGPOINT();
+            QTINGPOINT boxMax = new QTINGPOINT();
+            QTINGPOINT boxMin = new QTINGPOINT();
 
-            GetBox3DCorrect(ref gridMap.RawData[0, 0], gridMap.Param, ref qTINGPOINTIN_SCALE, ref qTINGPOINTIN_SCALE1);//得到外接矩形
+            GetBox3DCorrect(ref gridMap.RawData[0, 0], gridMap.Param, ref boxMax, ref boxMin);//得到外接矩形
 
             // The box extents come from max minus min. Scale shrinks them about the centre. For
             // example, a width of 100 with scale 0.9 gives a half-width of 45.
-            double xDiff_Half = (qTINGPOINTIN_SCALE.x - qTINGPOINTIN_SCALE1.x) * scale / 2;
-            double yDiff_Half = (qTINGPOINTIN_SCALE.y - qTINGPOINTIN_SCALE1.y) * scale / 2;
+            double xDiff_Half = (boxMax.x - boxMin.x) * scale / 2;
+            double yDiff_Half = (boxMax.y - boxMin.y) * scale / 2;
 
-            double XMin_s = qTINGPOINTIN.x - xDiff_Half;
-            double XMax_s = qTINGPOINTIN.x + xDiff_Half;
-            double yMin_s = qTINGPOINTIN.y - yDiff_Half;
-            double yMax_s = qTINGPOINTIN.y + yDiff_Half;
+            double XMin_s = center.x - xDiff_Half;
+            double XMax_s = center.x + xDiff_Half;
+            double yMin_s = center.y - yDiff_Half;
+            double yMax_s = center.y + yDiff_Half;
 
             double xTemp = 0;
             double yTemp = 0;
@@ -2735,9 +2732,8 @@ namespace GALVOZO.CSharpAlg
             }
 
             GALVOZOGridMap map = pointsIn.MapList.GridMapList[0];
-            double empty, ful;
-            empty = map.MinDepth;
-            ful = map.MaxDepth;
+            double minDepth = map.MinDepth;
+            double maxDepth = map.MaxDepth;
             GALVOZOGridMapParam param = map.Param;
             if (angle == 0) //表明未设置倾斜角度，直接求取数组极值
             {
@@ -2772,12 +2768,12 @@ namespace GALVOZO.CSharpAlg
                 GetPointsCenter(new QTINGPOINTSET(pointO1), ref pointsCenter);
 
                 //2、绕Z旋转包围盒到X方向
-                double anlgeT = angle * Math.PI / 180;
+                double angleRad = angle * Math.PI / 180;
                 double[] q = QTINGCOORD.GetMCS().matrix;
-                q[0] = Math.Cos(anlgeT);
-                q[1] = -Math.Sin(anlgeT);
-                q[4] = Math.Sin(anlgeT);
-                q[5] = Math.Cos(anlgeT);
+                q[0] = Math.Cos(angleRad);
+                q[1] = -Math.Sin(angleRad);
+                q[4] = Math.Sin(angleRad);
+                q[5] = Math.Cos(angleRad);
 
                 QTINGPOINT[] pointsRot = new QTINGPOINT[pointO1.Length];//经过绕Z轴转动后的坐标点值，和原始点集对应
 
@@ -2806,8 +2802,8 @@ namespace GALVOZO.CSharpAlg
                 // lie symmetrically about it.
                 double xrange = (xmax - xmin) / 2;
                 double yrange = (ymax - ymin) / 2;
-                min = new QTINGPOINT(pointsCenter.x - xrange, pointsCenter.y - yrange, empty);
-                max = new QTINGPOINT(pointsCenter.x + xrange, pointsCenter.y + yrange, ful);
+                min = new QTINGPOINT(pointsCenter.x - xrange, pointsCenter.y - yrange, minDepth);
+                max = new QTINGPOINT(pointsCenter.x + xrange, pointsCenter.y + yrange, maxDepth);
             }
             return Geom3D_Error.GEOM3D_SOLVE_OK;
         }
