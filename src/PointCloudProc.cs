@@ -44,10 +44,10 @@ namespace GALVOZO.CSharpAlg
         internal static extern int filter_by_height(ref double pdata, int rows, int cols, double height_threshold);
 
         [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = "GetHeightSum", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern Geom3D_Error GetHeightSum(ref double pData, GALVOZOGridMapParam paramIn, ref double minHeigth, ref double maxHeight, ref double volume_out);
+        internal static extern Geom3D_Error GetHeightSum(ref double pData, GALVOZOGridMapParam paramIn, ref double minHeight, ref double maxHeight, ref double volume_out);
 
         [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = "GetCorrectPointsWithPlane2", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern Geom3D_Error GetCorrectPointsWithPlane2(ref Double pData, GALVOZOGridMapParam paramIn, GALVOZOPlane plane);
+        internal static extern Geom3D_Error GetCorrectPointsWithPlane2(ref double pData, GALVOZOGridMapParam paramIn, GALVOZOPlane plane);
 
         [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = "GetCorrectPointsWithPlane3", CallingConvention = CallingConvention.Cdecl)]
         internal static extern Geom3D_Error GetCorrectPointsWithPlane3(ref QTINGPOINT pointsIn, int length, GALVOZOPlane plane);
@@ -97,7 +97,7 @@ namespace GALVOZO.CSharpAlg
 
         // 根据高度图数据获取校正后的三维数据
         [DllImport(@"AlgBase\GALVOZO.AlgProcess.dll", EntryPoint = "GetPointsFromHeightMap", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern int GetPointsFromHeightMap(IntPtr heightMapPtr, ref QTINGPOINT vertexPointList, int vertextCount,
+        internal static extern int GetPointsFromHeightMap(IntPtr heightMapPtr, ref QTINGPOINT vertexPointList, int vertexCount,
                                                         double angle, double threshold, double prLow, double prHigh, int pcRows, int pcCols, int parentCols,
                                                         int contructMode, double zLimit, ref double rawData, double zFactor, ref int validCount, ref double boardDataOut);
 
@@ -720,11 +720,11 @@ namespace GALVOZO.CSharpAlg
             int iTotalCount = 0;
 
 
-            GALVOZOGridMap mapCopytemp = pointsIn.MapList.GridMapList[0];
-            double[,] mapTemp = new double[mapCopytemp.Param.Row, mapCopytemp.Param.Col];
+            GALVOZOGridMap mapIn = pointsIn.MapList.GridMapList[0];
+            double[,] mapTemp = new double[mapIn.Param.Row, mapIn.Param.Col];
             // The normal filter uses a 70 degree limit. It writes into a separate buffer, so the
             // input map stays untouched for the later transform.
-            NormalFilterDouble(ref mapCopytemp.RawData[0, 0], mapCopytemp.Param.Row, mapCopytemp.Param.Col, 70, ref mapTemp[0, 0]);
+            NormalFilterDouble(ref mapIn.RawData[0, 0], mapIn.Param.Row, mapIn.Param.Col, 70, ref mapTemp[0, 0]);
 
 
             Geom3D_Error retVal = GetPointsLimitWithPlaneCorrection(ref mapTemp[0, 0], param, heightMin, heightMax, ref pDataLimited[0, 0], ref iTotalCount, ref lengthOut);
@@ -2187,8 +2187,8 @@ namespace GALVOZO.CSharpAlg
                         }
                     }
                     //得到变换矩阵
-                    double retio = 30;
-                    NormalFilterDouble(ref roiMaxGridMapT[0, 0], roiRows[i], roiCols[i], retio, ref roiMaxGridMapT[0, 0]);
+                    double filterAngle = 30;
+                    NormalFilterDouble(ref roiMaxGridMapT[0, 0], roiRows[i], roiCols[i], filterAngle, ref roiMaxGridMapT[0, 0]);
                     double[] roiTrasMat = new double[16];
                     for (int kk = 0; kk < 16; kk++)
                     {
