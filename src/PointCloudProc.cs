@@ -472,19 +472,19 @@ namespace GALVOZO.CSharpAlg
         /// <summary>
         /// 安全平顶坐标值为正数算法
         /// </summary>
-        /// <param name="vertext_point_list"></param>
+        /// <param name="vertex_point_list"></param>
         /// <param name="offset_rows"></param>
         /// <param name="offset_cols"></param>
-        /// <param name="vetext_point_list_out"></param>
-        private static void reset_box_row_col(List<QTINGPOINT> vertext_point_list, int offset_rows, int offset_cols, out List<QTINGPOINT> vetext_point_list_out)
+        /// <param name="vertex_point_list_out"></param>
+        private static void reset_box_row_col(List<QTINGPOINT> vertex_point_list, int offset_rows, int offset_cols, out List<QTINGPOINT> vertex_point_list_out)
         {
-            vetext_point_list_out = new List<QTINGPOINT>();
+            vertex_point_list_out = new List<QTINGPOINT>();
             double x = 0.0;
             double y = 0.0;
-            for (int i = 0; i < vertext_point_list.Count; i++)
+            for (int i = 0; i < vertex_point_list.Count; i++)
             {
-                x = vertext_point_list[i].x;
-                y = vertext_point_list[i].y;
+                x = vertex_point_list[i].x;
+                y = vertex_point_list[i].y;
                 // Only negative offsets shift the corners. They mean the box started outside the
                 // image and was pinned to 0.
                 if (offset_cols < 0)
@@ -495,7 +495,7 @@ namespace GALVOZO.CSharpAlg
                 {
                     y += offset_rows;
                 }
-                vetext_point_list_out.Add(new QTINGPOINT(x, y, 0));
+                vertex_point_list_out.Add(new QTINGPOINT(x, y, 0));
             }
         }
 
@@ -534,7 +534,7 @@ namespace GALVOZO.CSharpAlg
             int cols = param.Col;
 
             // 1.进行选框角点坐标重置 因为C++里面船进来的是int型参数，传double型坐标时，拉伸时校正后点云会与加框前的bin文件对不上
-            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertxt_point_list_reset);
+            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertex_point_list_reset);
 
             // A map whose X scale differs from PixelSizeXY by more than 2 is treated as
             // down-sampled. Its X scale was built as PixelSizeXY × 2 (6.3 against 3.15), so every
@@ -546,11 +546,11 @@ namespace GALVOZO.CSharpAlg
                 offsetRows = offsetRows / DownSampleSize;
                 offsetCols = offsetCols / DownSampleSize;
                 lastRows = lastRows / DownSampleSize;
-                for (int i = 0; i < vertxt_point_list_reset.Count; i++)
+                for (int i = 0; i < vertex_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
-                    vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
+                    double x = vertex_point_list_reset[i].x / DownSampleSize;
+                    double y = vertex_point_list_reset[i].y / DownSampleSize;
+                    vertex_point_list_reset[i] = new QTINGPOINT(x, y, vertex_point_list_reset[i].z);
                 }
             }
             double[,] pDataLimited = new double[rows, cols];
@@ -571,13 +571,13 @@ namespace GALVOZO.CSharpAlg
 
             var vertexTemp = new List<QTINGPOINT>();
             double[] transMat = pointsIn.MapList.GridMapList[0].Param.Mat;
-            for (int i = 0; i < vertxt_point_list_reset.Count; i++)
+            for (int i = 0; i < vertex_point_list_reset.Count; i++)
             {
                 // Each box corner (column, row, z) is pushed through the map's 4×4 row-major
                 // transform. Entries 0–3, 4–7 and 8–11 are the x, y and z rows.
-                double x = vertxt_point_list_reset[i].x * transMat[0] + vertxt_point_list_reset[i].y * transMat[1] + vertxt_point_list_reset[i].z * transMat[2] + transMat[3];
-                double y = vertxt_point_list_reset[i].x * transMat[4] + vertxt_point_list_reset[i].y * transMat[5] + vertxt_point_list_reset[i].z * transMat[6] + transMat[7];
-                double z = vertxt_point_list_reset[i].x * transMat[8] + vertxt_point_list_reset[i].y * transMat[9] + vertxt_point_list_reset[i].z * transMat[10] + transMat[11];
+                double x = vertex_point_list_reset[i].x * transMat[0] + vertex_point_list_reset[i].y * transMat[1] + vertex_point_list_reset[i].z * transMat[2] + transMat[3];
+                double y = vertex_point_list_reset[i].x * transMat[4] + vertex_point_list_reset[i].y * transMat[5] + vertex_point_list_reset[i].z * transMat[6] + transMat[7];
+                double z = vertex_point_list_reset[i].x * transMat[8] + vertex_point_list_reset[i].y * transMat[9] + vertex_point_list_reset[i].z * transMat[10] + transMat[11];
 
                 vertexTemp.Add(new QTINGPOINT(x, y, z));
             }
@@ -616,7 +616,7 @@ namespace GALVOZO.CSharpAlg
             pc_to_map(pointsIn, out mapIn);
 
             // 1.进行选框角点坐标重置 因为C++里面船进来的是int型参数，传double型坐标时，拉伸时校正后点云会与加框前的bin文件对不上
-            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertxt_point_list_reset);
+            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertex_point_list_reset);
 
 
             // The statistic filter runs on the input map's own buffer, so the caller's point set
@@ -630,11 +630,11 @@ namespace GALVOZO.CSharpAlg
                 offsetRows = offsetRows / DownSampleSize;
                 offsetCols = offsetCols / DownSampleSize;
                 lastRows = lastRows / DownSampleSize;
-                for (int i = 0; i < vertxt_point_list_reset.Count; i++)
+                for (int i = 0; i < vertex_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
-                    vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
+                    double x = vertex_point_list_reset[i].x / DownSampleSize;
+                    double y = vertex_point_list_reset[i].y / DownSampleSize;
+                    vertex_point_list_reset[i] = new QTINGPOINT(x, y, vertex_point_list_reset[i].z);
                 }
             }
 
@@ -659,7 +659,7 @@ namespace GALVOZO.CSharpAlg
             double minDepth = 0, maxDepth = 0;
             GetMinMax(ref mapIn.RawData[0, 0], mapIn.Param, ref minDepth, ref maxDepth);
 
-            GetBoundingBox(vertxt_point_list_reset, mapIn.Param.Mat, minDepth, maxDepth, out boundingBoxOut);
+            GetBoundingBox(vertex_point_list_reset, mapIn.Param.Mat, minDepth, maxDepth, out boundingBoxOut);
 
         }
 
@@ -695,7 +695,7 @@ namespace GALVOZO.CSharpAlg
             GALVOZOGridMapParam param = pointsIn.MapList.GridMapList[0].Param;
 
             // 1.进行选框角点坐标重置 因为C++里面船进来的是int型参数，传double型坐标时，拉伸时校正后点云会与加框前的bin文件对不上
-            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertxt_point_list_reset);
+            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertex_point_list_reset);
 
 
             if (Math.Abs(param.Mat[0] - PixelSizeXY) > 2) //downsize模式 所有原始传进来的选框坐标都需要除以 2
@@ -703,11 +703,11 @@ namespace GALVOZO.CSharpAlg
                 offsetRows = offsetRows / DownSampleSize;
                 offsetCols = offsetCols / DownSampleSize;
                 lastRows = lastRows / DownSampleSize;
-                for (int i = 0; i < vertxt_point_list_reset.Count; i++)
+                for (int i = 0; i < vertex_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
-                    vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
+                    double x = vertex_point_list_reset[i].x / DownSampleSize;
+                    double y = vertex_point_list_reset[i].y / DownSampleSize;
+                    vertex_point_list_reset[i] = new QTINGPOINT(x, y, vertex_point_list_reset[i].z);
                 }
             }
             int rows = param.Row;
@@ -752,11 +752,11 @@ namespace GALVOZO.CSharpAlg
             // Box corners are placed at mid-height between the lowest and highest kept point, so
             // the reported centre lies halfway up the volume.
             double z = (minZ + maxZ) / 2;
-            for (int i = 0; i < vertxt_point_list_reset.Count; i++)
+            for (int i = 0; i < vertex_point_list_reset.Count; i++)
             {
-                double x = vertxt_point_list_reset[i].x * mat[0] + vertxt_point_list_reset[i].y * mat[1] + z * mat[2] + mat[3];
-                double y = vertxt_point_list_reset[i].x * mat[4] + vertxt_point_list_reset[i].y * mat[5] + z * mat[6] + mat[7];
-                double z1 = vertxt_point_list_reset[i].x * mat[8] + vertxt_point_list_reset[i].y * mat[9] + z * mat[10] + mat[11];
+                double x = vertex_point_list_reset[i].x * mat[0] + vertex_point_list_reset[i].y * mat[1] + z * mat[2] + mat[3];
+                double y = vertex_point_list_reset[i].x * mat[4] + vertex_point_list_reset[i].y * mat[5] + z * mat[6] + mat[7];
+                double z1 = vertex_point_list_reset[i].x * mat[8] + vertex_point_list_reset[i].y * mat[9] + z * mat[10] + mat[11];
 
                 pointTemp.Add(new QTINGPOINT(x, y, z1));
                 xTotal += x;
@@ -812,17 +812,17 @@ namespace GALVOZO.CSharpAlg
             pc_to_map(pointsIn, out mapIn);
 
             // 1.进行选框角点坐标重置 因为C++里面船进来的是int型参数，传double型坐标时，拉伸时校正后点云会与加框前的bin文件对不上
-            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertxt_point_list_reset);
+            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertex_point_list_reset);
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2) //downsize模式 所有原始传进来的选框坐标都需要除以 2
             {
                 offsetRows = offsetRows / DownSampleSize;
                 offsetCols = offsetCols / DownSampleSize;
                 lastRows = lastRows / DownSampleSize;
-                for (int i = 0; i < vertxt_point_list_reset.Count; i++)
+                for (int i = 0; i < vertex_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
-                    vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
+                    double x = vertex_point_list_reset[i].x / DownSampleSize;
+                    double y = vertex_point_list_reset[i].y / DownSampleSize;
+                    vertex_point_list_reset[i] = new QTINGPOINT(x, y, vertex_point_list_reset[i].z);
                 }
             }
             double minDepth = 0;
@@ -831,7 +831,7 @@ namespace GALVOZO.CSharpAlg
             // The bounding box is computed before the error check. boundingBoxOut is therefore
             // filled even when the call fails and NaN is returned.
             Geom3D_Error retVal = GetCropPointsWithPlaneCorrection(ref mapIn.RawData[0, 0], mapIn.Param, ref minDepth, ref maxDepth, ref outZ);
-            GetBoundingBox(vertxt_point_list_reset, mapIn.Param.Mat, minDepth, maxDepth, out boundingBoxOut);
+            GetBoundingBox(vertex_point_list_reset, mapIn.Param.Mat, minDepth, maxDepth, out boundingBoxOut);
 
             if (retVal != Geom3D_Error.GEOM3D_SOLVE_OK)
             {
@@ -866,17 +866,17 @@ namespace GALVOZO.CSharpAlg
             GALVOZOGridMap mapIn;
             pc_to_map(pointsIn, out mapIn);
 
-            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertxt_point_list_reset);
+            reset_box_row_col(vertexPointList, offsetRows, offsetCols, out List<QTINGPOINT> vertex_point_list_reset);
             if (Math.Abs(mapIn.Param.Mat[0] - PixelSizeXY) > 2) //downsize模式 所有原始传进来的选框坐标都需要除以 2
             {
                 offsetRows = offsetRows / DownSampleSize;
                 offsetCols = offsetCols / DownSampleSize;
                 lastRows = lastRows / DownSampleSize;
-                for (int i = 0; i < vertxt_point_list_reset.Count; i++)
+                for (int i = 0; i < vertex_point_list_reset.Count; i++)
                 {
-                    double x = vertxt_point_list_reset[i].x / DownSampleSize;
-                    double y = vertxt_point_list_reset[i].y / DownSampleSize;
-                    vertxt_point_list_reset[i] = new QTINGPOINT(x, y, vertxt_point_list_reset[i].z);
+                    double x = vertex_point_list_reset[i].x / DownSampleSize;
+                    double y = vertex_point_list_reset[i].y / DownSampleSize;
+                    vertex_point_list_reset[i] = new QTINGPOINT(x, y, vertex_point_list_reset[i].z);
                 }
             }
             double minDepth = 0;
@@ -884,7 +884,7 @@ namespace GALVOZO.CSharpAlg
 
             Geom3D_Error retVal = GetMinMaxWithPoint(ref mapIn.RawData[0, 0], mapIn.Param, ref minDepth, ref maxDepth, ref averHeight,
                 prLow, prHigh, ref minPoint, ref maxPoint, heightThreshold);
-            GetBoundingBox(vertxt_point_list_reset, mapIn.Param.Mat, minDepth, maxDepth, out boundingBoxOut);
+            GetBoundingBox(vertex_point_list_reset, mapIn.Param.Mat, minDepth, maxDepth, out boundingBoxOut);
             return retVal;
         }
 
