@@ -1051,7 +1051,7 @@ namespace GALVOZO.CSharpAlg
             }
 
             GALVOZOGridMap mapIn;
-            pc_to_map(pointsCorrected, out mapIn);                 //HeightMapToPc
+            pc_to_map(pointsCorrected, out mapIn);
 
             int rows_temp = mapIn.Param.Row;
             int cols_temp = mapIn.Param.Col;
@@ -1156,7 +1156,7 @@ namespace GALVOZO.CSharpAlg
             }
 
             GALVOZOGridMap mapOut = new GALVOZOGridMap(pDataLimited, mat);
-            map_to_pc(mapOut, out pointsCroped);           //PcToHeightMap               
+            map_to_pc(mapOut, out pointsCroped);
             return Geom3D_Error.GEOM3D_SOLVE_OK;
         }
 
@@ -1177,7 +1177,7 @@ namespace GALVOZO.CSharpAlg
             }
 
             GALVOZOGridMap mapIn;
-            pc_to_map(pointsCorrected, out mapIn);                 //HeightMapToPc
+            pc_to_map(pointsCorrected, out mapIn);
 
             // This clipping and mirroring repeat the boundary_protect and boundary_mirror_process
             // steps inline. Clipping happens in full-size pixels, before the down-sample halving.
@@ -1272,7 +1272,7 @@ namespace GALVOZO.CSharpAlg
             }
 
             GALVOZOGridMap mapOut = new GALVOZOGridMap(pDataLimited, mat);
-            map_to_pc(mapOut, out pointsCroped);           //PcToHeightMap               
+            map_to_pc(mapOut, out pointsCroped);
             return Geom3D_Error.GEOM3D_SOLVE_OK;
         }
 
@@ -2851,6 +2851,6 @@ namespace GALVOZO.CSharpAlg
                 this.X = x;
                 this.Y = y;
             }
-        };
+        }
     }
 }
